@@ -10,7 +10,6 @@ using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Net;
 using Microsoft.Xna.Framework.Input.Touch;
 using System.Runtime.InteropServices;
-using Mind7Calculus;
 
 namespace Domino
 {

@@ -731,7 +731,7 @@ namespace Domino
             // Picks one of the summary sounds following Summary1; the enum values must be
             // consecutive.
             int summSound = Useful.RandomInt(0, 6);
-            SoundEngine.PlaySFX(AssetsLibrary.SFX.Summary1 + summSound, DeployRetractSummaryTime);
+            SoundEngine.PlaySFX(AssetsLibrary.SFX.WinSummary1 + summSound, DeployRetractSummaryTime);
         }
 
         private float GetAnimFactor(float startPhase, float endPhase)
