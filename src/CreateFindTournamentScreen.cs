@@ -186,7 +186,7 @@ namespace Domino
             // Squaring the transition position eases the slide. Entries come in from the left and
             // leave to the right at twice the distance.
             float transitionOffset = (float)Math.Pow(TransitionPosition, 2);
-            transitionOffset = ScreenState == ScreenState.TransitionShowing ?
+            transitionOffset = ScreenState == ScreenState.TransitionOn ?
                 -transitionOffset * 256f : transitionOffset * 512f;
 
             int columnCount = 2; // number of columns

@@ -1,5 +1,5 @@
 using System.Linq;
-using AssetsLibrary;
+using Textures = Domino.AssetsLibrary.Textures;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 

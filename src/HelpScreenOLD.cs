@@ -1,4 +1,3 @@
-using AssetsLibrary;
 using Microsoft.Xna.Framework;
 
 namespace Domino

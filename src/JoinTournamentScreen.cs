@@ -57,7 +57,7 @@ namespace Domino
                 // The capacity shown counts only public slots, so a tournament with two gamers and
                 // four open public slots shows as 2/6. Private slots are left out.
                 int maxGamers = session.CurrentGamerCount + session.OpenPublicGamerSlots;
-                int? tournamentType = sessionProperties[(int)TournamentSessionProperties.TournamentType];
+                int? tournamentType = sessionProperties[(int)SessionProp.TournamentType];
                 string tournamentTypeText = "";
                 // Tournaments that do not set this property show an empty type field, and the line
                 // then ends with a trailing space.

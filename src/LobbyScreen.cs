@@ -31,7 +31,7 @@ namespace Domino
 
             // The ScoreOnBoard session property can be unset, in which case the target score falls
             // back to 10.
-            int? sobHolder = networkSession.SessionProperties[(int)DominoSessionProperties.ScoreOnBoard];
+            int? sobHolder = networkSession.SessionProperties[(int)SessionProp.OptionScoreOnBoard];
             scoreOnBoard = sobHolder.HasValue ? sobHolder.Value : 10;
 
             // Wire up screen transition timings

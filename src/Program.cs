@@ -1,6 +1,6 @@
 namespace Domino
 {
-#if WINDOWS || XBOX
+#if WINDOWS || XBOX || LINUX
 	static class Program
 	{
 		static void Main(string[] args)

@@ -1,0 +1,91 @@
+using System;
+using System.IO;
+using System.IO.IsolatedStorage;
+using System.Linq;
+using Microsoft.Xna.Framework.Input;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Domino.Tests
+{
+	/// <summary>
+	/// Runs the real DominoGame frame by frame (under Xvfb in CI) and hands keys to the screen that
+	/// has the input, as ScreenManager does.
+	/// </summary>
+	internal sealed class GameHarness : IDisposable
+	{
+		public readonly DominoGame Game;
+		public readonly ScreenManager ScreenManager;
+
+		/// <summary>
+		/// firstRun: start with no settings file (the viewport adjustment comes first); otherwise
+		/// a settings file with full volumes and no viewport shrink.
+		/// </summary>
+		public GameHarness(bool firstRun)
+		{
+			using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())
+			{
+				if (store.FileExists(DominoGame.DominoSettingsFileName))
+					store.DeleteFile(DominoGame.DominoSettingsFileName);
+				if (!firstRun)
+					WriteSettings(store, 1f, 1f, 0f);
+			}
+			Game = new DominoGame();
+			Game.RunOneFrame();
+			ScreenManager = Game.Components.OfType<ScreenManager>().First();
+		}
+
+		public static void WriteSettings(IsolatedStorageFile store, float sound, float music, float viewport)
+		{
+			using (var stream = new IsolatedStorageFileStream(DominoGame.DominoSettingsFileName, FileMode.Create, store))
+			using (var writer = new BinaryWriter(stream))
+			{
+				writer.Write(sound);
+				writer.Write(music);
+				writer.Write(viewport);
+			}
+		}
+
+		public void Step(int frames = 1)
+		{
+			for (int i = 0; i < frames; i++)
+				Game.RunOneFrame();
+		}
+
+		/// <summary>Steps until a screen of type T is on top of the stack and active.</summary>
+		public T WaitFor<T>(int maxFrames = 600) where T : GameScreen
+		{
+			for (int i = 0; i < maxFrames; i++)
+			{
+				T screen = InputScreen() as T;
+				if (screen != null && screen.ScreenState == ScreenState.Active)
+					return screen;
+				Step();
+			}
+			throw new TimeoutException("No active " + typeof(T).Name + "; screens: " +
+				string.Join(", ", ScreenManager.GetScreens().Select(s => s.GetType().Name)));
+		}
+
+		/// <summary>The topmost screen that is transitioning on or active: the one that takes input.</summary>
+		public GameScreen InputScreen()
+		{
+			return ScreenManager.GetScreens().LastOrDefault(s =>
+				s.ScreenState == ScreenState.TransitionOn || s.ScreenState == ScreenState.Active);
+		}
+
+		/// <summary>Newly presses the keys for the input screen, then runs a frame.</summary>
+		public void Press(params Keys[] keys)
+		{
+			InputState input = new InputState();
+			input.CurrentKeyboardState = new KeyboardState(keys);
+			InputScreen().HandleInput(input);
+			Step();
+		}
+
+		public void Dispose()
+		{
+			Game.Dispose();
+		}
+	}
+}
