@@ -20,16 +20,20 @@ namespace Domino.Tests
 
 		/// <summary>
 		/// firstRun: start with no settings file (the viewport adjustment comes first); otherwise
-		/// a settings file with full volumes and no viewport shrink.
+		/// a settings file with full volumes and no viewport shrink. Null keeps the settings file
+		/// as the last run left it (a restart).
 		/// </summary>
-		public GameHarness(bool firstRun)
+		public GameHarness(bool? firstRun)
 		{
-			using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())
+			if (firstRun.HasValue)
 			{
-				if (store.FileExists(DominoGame.DominoSettingsFileName))
-					store.DeleteFile(DominoGame.DominoSettingsFileName);
-				if (!firstRun)
-					WriteSettings(store, 1f, 1f, 0f);
+				using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())
+				{
+					if (store.FileExists(DominoGame.DominoSettingsFileName))
+						store.DeleteFile(DominoGame.DominoSettingsFileName);
+					if (!firstRun.Value)
+						WriteSettings(store, 1f, 1f, 0f);
+				}
 			}
 			Game = new DominoGame();
 			Game.RunOneFrame();
