@@ -16,9 +16,10 @@ namespace Domino
         /// <summary>
         /// Highlights lie on the top face of a tile (Z + 0.4); the bias pulls them toward the camera
         /// in the depth test so they do not fight with it (seen without it under Mesa, 24-bit
-        /// depth). The quads are not all wound the same way.
+        /// depth). The quads are not all wound the same way. One per renderer, not static: a state
+        /// binds to the first GraphicsDevice it is set on, and a later game in the process has another.
         /// </summary>
-        static readonly RasterizerState QuadsRasterizerState = new RasterizerState()
+        readonly RasterizerState QuadsRasterizerState = new RasterizerState()
         {
             CullMode = CullMode.None,
             DepthBias = -0.00002f

@@ -3942,7 +3942,7 @@ namespace Domino
                 int maximumScore = -1;
                 int bestIdx = -1;
 
-                if (available.Count > 1)
+                if (available.Count > 0)
                 {
                     bool checkLateralEnds = HasSpinnerLateralSides();
 
