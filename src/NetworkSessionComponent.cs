@@ -188,12 +188,14 @@ namespace Domino
 
         /// <summary>
         /// Disposes the session and goes back to the create/find screen (or the tournament screen,
-        /// or the main menu) with the end message, if any, on top.
+        /// or the main menu) with the end message, if any, on top. While a tournament is on (a
+        /// tournament game ended under this gamer), the tournament screen that comes back deals
+        /// with a lost host itself, so there is no message.
         /// </summary>
         void ReturnFromSession()
         {
             NetworkSessionType sessionType = networkSession.SessionType;
-            string message = sessionEndMessage;
+            string message = TournamentComponent.IsTournamentOn ? null : sessionEndMessage;
 
             Close();
 

@@ -2,6 +2,9 @@ using System;
 using System.IO;
 using System.IO.IsolatedStorage;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
+using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using Xunit;
 
@@ -55,6 +58,31 @@ namespace Domino.Tests
 		{
 			for (int i = 0; i < frames; i++)
 				Game.RunOneFrame();
+		}
+
+		static readonly MethodInfo DoUpdate = typeof(Microsoft.Xna.Framework.Game).GetMethod("DoUpdate", BindingFlags.NonPublic | BindingFlags.Instance);
+		static readonly MethodInfo DoDraw = typeof(Microsoft.Xna.Framework.Game).GetMethod("DoDraw", BindingFlags.NonPublic | BindingFlags.Instance);
+		TimeSpan fastClock;
+
+		/// <summary>
+		/// Runs frames updates whose game clock moves frameSeconds each without waiting for the wall
+		/// clock as RunOneFrame does (each gives it only a millisecond, so that background threads such
+		/// as the network stand-in's keep up), then draws once, as MonoGame does for a game running
+		/// behind: for long timed sequences such as a network deal.
+		/// </summary>
+		public void StepFast(int frames, double frameSeconds = 1 / 60.0)
+		{
+			TimeSpan elapsed = TimeSpan.FromSeconds(frameSeconds);
+			GameTime gameTime = null;
+			for (int i = 0; i < frames; i++)
+			{
+				fastClock += elapsed;
+				gameTime = new GameTime(fastClock, elapsed);
+				DoUpdate.Invoke(Game, new object[] { gameTime });
+				Thread.Sleep(1);
+			}
+			DoDraw.Invoke(Game, new object[] { gameTime });
+			Game.ResetElapsedTime();
 		}
 
 		/// <summary>Steps until a screen of type T is on top of the stack and active.</summary>
