@@ -131,9 +131,7 @@ namespace Domino
             try
             {
                 NetworkSession networkSession = NetworkSession.EndCreate(e.AsyncResult);
-                NetworkSessionComponent.Create(ScreenManager, networkSession);
-                LoadingScreen.Load(ScreenManager, false, ControllingPlayer,
-                                   new LobbyBackgroundScreen(), new LobbyScreen(networkSession));
+                NetworkSessionComponent.EnterLobby(ScreenManager, networkSession, ControllingPlayer);
             }
             catch (Exception exception)
             {

@@ -173,9 +173,7 @@ namespace Domino
                 NetworkSession networkSession = NetworkSession.EndJoin(e.AsyncResult);
                 DisposeAvailableSessions();
 
-                NetworkSessionComponent.Create(ScreenManager, networkSession);
-                LoadingScreen.Load(ScreenManager, false, ControllingPlayer,
-                                   new LobbyBackgroundScreen(), new LobbyScreen(networkSession));
+                NetworkSessionComponent.EnterLobby(ScreenManager, networkSession, ControllingPlayer);
             }
             catch (Exception exception)
             {

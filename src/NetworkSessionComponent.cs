@@ -56,6 +56,16 @@ namespace Domino
             game.Components.Add(new NetworkSessionComponent(screenManager, networkSession));
         }
 
+        /// <summary>
+        /// Registers the session (Create) and replaces the screens with its lobby.
+        /// </summary>
+        public static void EnterLobby(ScreenManager screenManager, NetworkSession networkSession, PlayerIndex? controllingPlayer)
+        {
+            Create(screenManager, networkSession);
+            LoadingScreen.Load(screenManager, false, controllingPlayer,
+                               new LobbyBackgroundScreen(), new LobbyScreen(networkSession));
+        }
+
         public override void Initialize()
         {
             base.Initialize();
@@ -269,9 +279,7 @@ namespace Domino
                     try
                     {
                         NetworkSession networkSession = NetworkSession.EndJoinInvited(args.AsyncResult);
-                        Create(screenManager, networkSession);
-                        LoadingScreen.Load(screenManager, false, playerIndex,
-                                           new LobbyBackgroundScreen(), new LobbyScreen(networkSession));
+                        EnterLobby(screenManager, networkSession, playerIndex);
                     }
                     catch (Exception exception)
                     {
