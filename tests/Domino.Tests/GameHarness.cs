@@ -1,4 +1,6 @@
 using System;
+using System.Collections;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.IsolatedStorage;
 using System.Linq;
@@ -113,6 +115,46 @@ namespace Domino.Tests
 			input.CurrentKeyboardState = new KeyboardState(keys);
 			InputScreen().HandleInput(input);
 			Step();
+		}
+
+		/// <summary>Moves the menu selection to the entry with this text and selects it.</summary>
+		public static void Choose(GameHarness harness, string entryText)
+		{
+			MenuScreen menu = (MenuScreen)harness.InputScreen();
+			List<MenuEntry> entries = Entries(menu);
+			int index = entries.FindIndex(entry => entry.Text == entryText);
+			Assert.True(index >= 0, entryText + " is not in " + string.Join(" | ", entries.Select(entry => entry.Text)));
+			int selected = (int)Get(menu, "selectedEntry");
+			for (int i = 0; i < (index - selected + entries.Count) % entries.Count; i++)
+				harness.Press(Keys.Down);
+			harness.Press(Keys.Enter);
+		}
+
+		/// <summary>A non-public field, where the game offers no other way to see it.</summary>
+		public static object Get(object target, string field)
+		{
+			for (Type type = target.GetType(); type != null; type = type.BaseType)
+			{
+				FieldInfo info = type.GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+				if (info != null)
+					return info.GetValue(target);
+			}
+			throw new MissingFieldException(target.GetType().Name, field);
+		}
+
+		public static List<MenuEntry> Entries(MenuScreen menu)
+		{
+			return ((IEnumerable)Get(menu, "menuEntries")).Cast<MenuEntry>().ToList();
+		}
+
+		public static string Message(MessageBoxScreen box)
+		{
+			return (string)Get(box, "message");
+		}
+
+		public static List<Player> Players(object playField)
+		{
+			return ((IEnumerable)Get(playField, "players")).Cast<Player>().ToList();
 		}
 
 		public void Dispose()

@@ -8,6 +8,7 @@ using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Net;
 using Xunit;
+using static Domino.Tests.GameHarness;
 
 namespace Domino.Tests
 {
@@ -398,19 +399,6 @@ namespace Domino.Tests
 			return hostGamertag + " 1/" + NetworkSessionComponent.MaxGamers;
 		}
 
-		/// <summary>Moves the menu selection to the entry with this text and selects it.</summary>
-		static void Choose(GameHarness harness, string entryText)
-		{
-			MenuScreen menu = (MenuScreen)harness.InputScreen();
-			List<MenuEntry> entries = Entries(menu);
-			int index = entries.FindIndex(entry => entry.Text == entryText);
-			Assert.True(index >= 0, entryText + " is not in " + string.Join(" | ", entries.Select(entry => entry.Text)));
-			int selected = (int)Get(menu, "selectedEntry");
-			for (int i = 0; i < (index - selected + entries.Count) % entries.Count; i++)
-				harness.Press(Keys.Down);
-			harness.Press(Keys.Enter);
-		}
-
 		/// <summary>Steps until what the other machine sent has arrived.</summary>
 		static void StepUntil(GameHarness harness, Func<bool> arrived)
 		{
@@ -437,31 +425,9 @@ namespace Domino.Tests
 			return (NetworkSession)harness.Game.Services.GetService(typeof(NetworkSession));
 		}
 
-		/// <summary>A non-public field, where the game offers no other way to see it.</summary>
-		static object Get(object target, string field)
-		{
-			for (Type type = target.GetType(); type != null; type = type.BaseType)
-			{
-				FieldInfo info = type.GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
-				if (info != null)
-					return info.GetValue(target);
-			}
-			throw new MissingFieldException(target.GetType().Name, field);
-		}
-
 		static string Title(MenuScreen menu)
 		{
 			return (string)Get(menu, "menuTitle");
-		}
-
-		static List<MenuEntry> Entries(MenuScreen menu)
-		{
-			return ((IEnumerable)Get(menu, "menuEntries")).Cast<MenuEntry>().ToList();
-		}
-
-		static string Message(MessageBoxScreen box)
-		{
-			return (string)Get(box, "message");
 		}
 
 		/// <summary>The messages MessageDisplayComponent shows now.</summary>
@@ -469,11 +435,6 @@ namespace Domino.Tests
 		{
 			object display = harness.Game.Components.OfType<MessageDisplayComponent>().Single();
 			return ((IEnumerable)Get(display, "messages")).Cast<object>().Select(message => (string)Get(message, "Text")).ToList();
-		}
-
-		static List<Player> Players(object playField)
-		{
-			return ((IEnumerable)Get(playField, "players")).Cast<Player>().ToList();
 		}
 
 		static List<DominoTile> Hand(Player player)

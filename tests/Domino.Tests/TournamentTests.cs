@@ -8,6 +8,7 @@ using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Net;
 using Xunit;
+using static Domino.Tests.GameHarness;
 
 namespace Domino.Tests
 {
@@ -395,19 +396,6 @@ namespace Domino.Tests
 				string.Join(", ", harness.ScreenManager.GetScreens().Select(s => s.GetType().Name)));
 		}
 
-		/// <summary>Moves the menu selection to the entry with this text and selects it.</summary>
-		static void Choose(GameHarness harness, string entryText)
-		{
-			MenuScreen menu = (MenuScreen)harness.InputScreen();
-			List<MenuEntry> entries = Entries(menu);
-			int index = entries.FindIndex(entry => entry.Text == entryText);
-			Assert.True(index >= 0, entryText + " is not in " + string.Join(" | ", entries.Select(entry => entry.Text)));
-			int selected = (int)Get(menu, "selectedEntry");
-			for (int i = 0; i < (index - selected + entries.Count) % entries.Count; i++)
-				harness.Press(Keys.Down);
-			harness.Press(Keys.Enter);
-		}
-
 		#endregion
 
 		#region Reading the state
@@ -452,33 +440,6 @@ namespace Domino.Tests
 			properties[(int)SessionProp.TournamentType] = (int)tournamentType;
 			properties[(int)SessionProp.TournamentGamers] = tableSize;
 			return properties;
-		}
-
-		/// <summary>A non-public field, where the game offers no other way to see it.</summary>
-		static object Get(object target, string field)
-		{
-			for (Type type = target.GetType(); type != null; type = type.BaseType)
-			{
-				FieldInfo info = type.GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
-				if (info != null)
-					return info.GetValue(target);
-			}
-			throw new MissingFieldException(target.GetType().Name, field);
-		}
-
-		static List<MenuEntry> Entries(MenuScreen menu)
-		{
-			return ((IEnumerable)Get(menu, "menuEntries")).Cast<MenuEntry>().ToList();
-		}
-
-		static string Message(MessageBoxScreen box)
-		{
-			return (string)Get(box, "message");
-		}
-
-		static List<Player> Players(object playField)
-		{
-			return ((IEnumerable)Get(playField, "players")).Cast<Player>().ToList();
 		}
 
 		#endregion
