@@ -70,7 +70,6 @@ namespace Microsoft.Xna.Framework.GamerServices
 
         public PlayerIndex PlayerIndex => PlayerIndex.One;
         public bool IsSignedInToLive => true;
-        public bool IsGuest => false;
         public GamerPrivileges Privileges { get; } = new GamerPrivileges();
     }
 
@@ -159,7 +158,7 @@ namespace Microsoft.Xna.Framework.GamerServices
     }
 
     /// <summary>
-    /// The Guide: never visible; sign-in and marketplace requests do nothing.
+    /// The Guide: never visible; a sign-in request does nothing.
     /// </summary>
     public static class Guide
     {
@@ -172,11 +171,6 @@ namespace Microsoft.Xna.Framework.GamerServices
 
         /// <summary>Does nothing: the gamer is already signed in.</summary>
         public static void ShowSignIn(int paneCount, bool onlineOnly)
-        {
-        }
-
-        /// <summary>Does nothing: there is no marketplace.</summary>
-        public static void ShowMarketplace(PlayerIndex player)
         {
         }
     }

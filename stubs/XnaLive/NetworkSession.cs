@@ -90,10 +90,6 @@ namespace Microsoft.Xna.Framework.Net
         public NetworkSessionProperties SessionProperties { get; private set; }
         public int MaxGamers { get; set; }
         public int PrivateGamerSlots { get; set; }
-        /// <summary>Kept, but the host never migrates: a host that leaves ends the session.</summary>
-        public bool AllowHostMigration { get; set; }
-        /// <summary>Whether gamers may join while the session is Playing.</summary>
-        public bool AllowJoinInProgress { get; set; }
         public bool IsHost { get; private set; }
         public bool IsDisposed { get; private set; }
         public bool IsEveryoneReady => allGamers.TrueForAll(gamer => gamer.IsReady);
@@ -109,8 +105,7 @@ namespace Microsoft.Xna.Framework.Net
         public event EventHandler<GameStartedEventArgs> GameStarted;
         public event EventHandler<GameEndedEventArgs> GameEnded;
         public event EventHandler<NetworkSessionEndedEventArgs> SessionEnded;
-#pragma warning disable CS0067 // never raised: there is no host migration and no invitation here
-        public event EventHandler<HostChangedEventArgs> HostChanged;
+#pragma warning disable CS0067 // never raised: there is no invitation here
         public static event EventHandler<InviteAcceptedEventArgs> InviteAccepted;
 #pragma warning restore CS0067
 
@@ -513,7 +508,7 @@ namespace Microsoft.Xna.Framework.Net
             {
                 case Wire.Join:
                     string gamertag = reader.ReadString();
-                    if (SessionState == NetworkSessionState.Playing && !AllowJoinInProgress)
+                    if (SessionState == NetworkSessionState.Playing)
                     {
                         Refuse(machine, NetworkSessionJoinError.SessionNotJoinable);
                     }

@@ -46,18 +46,6 @@ namespace Microsoft.Xna.Framework.Net
     {
     }
 
-    public class HostChangedEventArgs : EventArgs
-    {
-        internal HostChangedEventArgs(NetworkGamer oldHost, NetworkGamer newHost)
-        {
-            OldHost = oldHost;
-            NewHost = newHost;
-        }
-
-        public NetworkGamer OldHost { get; private set; }
-        public NetworkGamer NewHost { get; private set; }
-    }
-
     public class NetworkSessionEndedEventArgs : EventArgs
     {
         internal NetworkSessionEndedEventArgs(NetworkSessionEndReason endReason) => EndReason = endReason;
@@ -142,7 +130,6 @@ namespace Microsoft.Xna.Framework.Net
             }
             HostGamertag = snapshot.Gamers.Find(entry => entry.Id == snapshot.HostId).Gamertag;
             CurrentGamerCount = snapshot.Gamers.Count;
-            OpenPrivateGamerSlots = snapshot.PrivateGamerSlots;
             OpenPublicGamerSlots = Math.Max(0, snapshot.MaxGamers - snapshot.PrivateGamerSlots - CurrentGamerCount);
         }
 
@@ -155,7 +142,6 @@ namespace Microsoft.Xna.Framework.Net
         public string HostGamertag { get; private set; }
         public int CurrentGamerCount { get; private set; }
         public int OpenPublicGamerSlots { get; private set; }
-        public int OpenPrivateGamerSlots { get; private set; }
     }
 
     /// <summary>
