@@ -17,7 +17,6 @@ namespace Domino
         #region Fields
 
         public const int MaxGamers = 8;
-        public const int MaxLocalGamers = 1;
 
         ScreenManager screenManager;
         NetworkSession networkSession;
