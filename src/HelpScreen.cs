@@ -85,7 +85,7 @@ namespace Domino
                     AssetsLibrary.Textures.DominoRules1, 20F ),
 
                 new Topic(
-                    Resources.HelpScoringHowToPlay, menuEntries,
+                    Resources.HelpScoring, menuEntries,
                     AssetsLibrary.Textures.DominoScoring, 2F,
                     AssetsLibrary.Textures.DominoScoring, 3F ),
 
