@@ -2542,6 +2542,8 @@ namespace Domino
         {
             if(state == State.QueryState)
                 return;
+            if (HandleGenericInput(input, playerIndex))
+                return;
 
                 if (state == State.Preparing)
                 {

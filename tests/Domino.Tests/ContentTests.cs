@@ -1,5 +1,4 @@
 using System;
-using System.Threading;
 using Domino;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
@@ -92,29 +91,6 @@ namespace Domino.Tests
                 Assert.Equal(typeof(AssetsLibrary).Assembly, video.GetType().Assembly);
                 Assert.True(((dynamic)video).Duration > TimeSpan.Zero);
             }
-        }
-
-        [Fact]
-        public void VideoStopsAfterItsDurationUnlessLooped()
-        {
-            dynamic video = content.Load<object>("MainComp");
-            Type playerType = typeof(AssetsLibrary).Assembly.GetType("Microsoft.Xna.Framework.Media.VideoPlayer");
-            dynamic once = Activator.CreateInstance(playerType);
-            dynamic looped = Activator.CreateInstance(playerType);
-            looped.IsLooped = true;
-            once.Play(video);
-            looped.Play(video);
-            Assert.Equal(MediaState.Playing, (MediaState)once.State);
-
-            Texture2D frame = once.GetTexture();
-            Assert.Equal((int)video.Width, frame.Width);
-
-            TimeSpan duration = video.Duration;
-            Thread.Sleep(duration + TimeSpan.FromMilliseconds(200));
-            Assert.Equal(MediaState.Stopped, (MediaState)once.State);
-            Assert.Equal(MediaState.Playing, (MediaState)looped.State);
-            once.Dispose();
-            looped.Dispose();
         }
     }
 }

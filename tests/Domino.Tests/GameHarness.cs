@@ -117,6 +117,20 @@ namespace Domino.Tests
 			Step();
 		}
 
+		/// <summary>Hands the input screen a mouse at a point of the virtual screen, then runs a frame.</summary>
+		public static void MouseAt(GameHarness harness, Vector2 point, bool click)
+		{
+			Microsoft.Xna.Framework.Graphics.Viewport viewport = Resolution.Viewport;
+			InputState input = new InputState();
+			input.CurrentMouseState = new MouseState(
+				viewport.X + (int)(point.X * viewport.Width / Resolution.VirtWidth),
+				viewport.Y + (int)(point.Y * viewport.Height / Resolution.VirtHeight), 0,
+				click ? ButtonState.Pressed : ButtonState.Released,
+				ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released);
+			harness.InputScreen().HandleInput(input);
+			harness.Step();
+		}
+
 		/// <summary>Moves the menu selection to the entry with this text and selects it.</summary>
 		public static void Choose(GameHarness harness, string entryText)
 		{

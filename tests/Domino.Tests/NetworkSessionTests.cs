@@ -336,6 +336,32 @@ namespace Domino.Tests
 			}
 		}
 
+		[Fact]
+		public void AClickOnTheAbandonButtonAbandonsTheLocalSeatOnBothMachinesAndEndsAGameOfTwo()
+		{
+			using (GameHarness harness = new GameHarness(false))
+			{
+				OtherMachine bob;
+				GameplayScreen hostGame = StartNetworkGame(harness, out bob);
+				object hostField = Get(hostGame, "playField");
+				object bobField = Get(bob.InputScreen(), "playField");
+				StepUntil(harness, () => Players(hostField).Count == 2 && Players(bobField).Count == 2);
+
+				// The host sits top left; his abandon button is 115, 106 virtual pixels into his panel.
+				MouseAt(harness, new Vector2(115, 106), true);
+				Assert.Null(Get(hostField, "localPlayer"));
+				StepUntil(harness, () => Players(bobField)[0].Abandoned);
+				Assert.True(Players(hostField)[0].Abandoned);
+				Assert.False(Players(bobField)[1].Abandoned);
+
+				// One player left: the game ends on both machines once the boneyard is away.
+				for (int step = 0; step < 100 && Get(bobField, "state").ToString() != "GameOver"; step++)
+					harness.StepFast(30);
+				Assert.Equal("GameOver", Get(hostField, "state").ToString());
+				Assert.Equal("GameOver", Get(bobField, "state").ToString());
+			}
+		}
+
 		#region Going through the screens
 
 		/// <summary>

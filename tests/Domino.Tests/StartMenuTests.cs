@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using Xunit;
+using static Domino.Tests.GameHarness;
 
 namespace Domino.Tests
 {
@@ -36,20 +37,6 @@ namespace Domino.Tests
             for (int i = 0; i < entry; i++)
                 harness.Press(Keys.Down);
             harness.Press(Keys.Enter);
-        }
-
-        /// <summary>Hands the input screen a mouse at a point of the virtual screen, then runs a frame.</summary>
-        static void MouseAt(GameHarness harness, Vector2 point, bool click)
-        {
-            Microsoft.Xna.Framework.Graphics.Viewport viewport = Resolution.Viewport;
-            InputState input = new InputState();
-            input.CurrentMouseState = new MouseState(
-                viewport.X + (int)(point.X * viewport.Width / Resolution.VirtWidth),
-                viewport.Y + (int)(point.Y * viewport.Height / Resolution.VirtHeight), 0,
-                click ? ButtonState.Pressed : ButtonState.Released,
-                ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released);
-            harness.InputScreen().HandleInput(input);
-            harness.Step();
         }
 
         /// <summary>Centre of a main menu entry: a column from (VirtWidth / 8, 150), 56 apart.</summary>
