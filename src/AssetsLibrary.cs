@@ -139,7 +139,7 @@ namespace Domino {
 
 
                 public override string ToString() {
-                    return string.Format("{0}{1}{2}", PointIdx, NormalIdx, UVIdx);
+                    return string.Format("{0}/{1}/{2}", PointIdx, NormalIdx, UVIdx);
                 }
             }
 
@@ -248,7 +248,7 @@ namespace Domino {
                 numIndices = 0;
                 // Lines are split on single spaces only, so tab-separated tokens are not
                 // recognised.
-                TextReader tr = new StreamReader(filePath);
+                using TextReader tr = new StreamReader(filePath);
                 while ((line = tr.ReadLine()) != null) {
                     string[] objLineData = line.Split(SeparatorSpace);
                     string lineType = objLineData[0];

@@ -269,8 +269,8 @@ namespace Domino
             angle = angAbsolute % 360;
             model.ResetMatrix();
             model.TranslateTo(x, y, z);
-            // The model rotation is applied only for positive angles.
-            if (angle > 0) model.RotateYWith(angle);
+            // A negative angle turns the model the other way, as in the constructor.
+            if (angle != 0) model.RotateYWith(angle);
             // A face-down tile is turned over about X after the Y rotation.
             if (!faceUp)   model.RotateXWith(180);
         }
@@ -606,6 +606,13 @@ namespace Domino
             {
                 // A zero step is ignored, so the start capture never runs with dt = 0.
                 if (dt <= 0) return true;
+
+                // A zero-time move lands on the destination at once.
+                if (totalTime <= 0)
+                {
+                    tile.TranslateAndIndentTo(speedOrTempDest);
+                    return false;
+                }
 
                 Vector3 p = tile.Pos;
                 if (!IsStarted)

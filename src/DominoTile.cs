@@ -140,7 +140,7 @@ namespace Domino
             float angle = this.AngleFinal;
             if (angle <= 45f || angle >= 315f) return new Vector2(0f, 1f);
             if (angle <= 135f) return new Vector2(-1f, 0f);
-            if (angle <= 215f) return new Vector2(0f, -1f);
+            if (angle <= 225f) return new Vector2(0f, -1f);
             return new Vector2(1f, 0f);
         }
         /// <summary>

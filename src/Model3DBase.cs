@@ -26,9 +26,10 @@ namespace Domino
             if (defaultMatrixStore != null)
             {
                 // When the store supplies a matrix it wins. Otherwise a half-turn pitch is used.
-                if (defaultMatrixStore.GetDefaultMatrix(ref matrix)) return;
+                // Either way pos follows the new matrix's translation row.
+                if (defaultMatrixStore.GetDefaultMatrix(ref matrix)) { ResetMatrix(matrix); return; }
             }
-            matrix = Matrix.CreateFromYawPitchRoll(0, MathHelper.Pi, 0);
+            ResetMatrix(Matrix.CreateFromYawPitchRoll(0, MathHelper.Pi, 0));
         }
 
         public abstract void Update(float dt);

@@ -49,6 +49,8 @@ namespace Domino
             // World must be set before Apply, because Apply commits the effect state to the device
             // for the draw call that follows.
             effect.World   = matrix;
+            effect.TextureEnabled = true;
+            effect.Texture = tex;
             effect.CurrentTechnique.Passes[0].Apply();
 
             // Draws the whole buffer from vertex and index 0, so each model needs its own vertex

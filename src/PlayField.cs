@@ -870,6 +870,8 @@ namespace Domino
             crtTransitionTime = 0;
             scoreEffect = null;
 
+            if (winningAnim != null)
+                winningAnim.Dispose();
             winningAnim = null;
 
             /* @ins     05.09.2012 */
@@ -1131,13 +1133,16 @@ namespace Domino
                 /* Altfel, daca niciun player nu mai are miscari de facut, jocul e blocat */
                 else if (noMovesIteration >= players.Count)
                 {
-                    int lowestSum = players[0].GetHandSum();
+                    int lowestSum = int.MaxValue;
                     int lowestSumPlayerIndex = 0;
-                    int addedScore = lowestSum;
+                    int addedScore = 0;
                     bool chanceOfEquality = false;
 
-                    for (int i = 1; i < players.Count; ++i)
+                    // Abandoned players take no part: their hands went back to the boneyard.
+                    for (int i = 0; i < players.Count; ++i)
                     {
+                        if (players[i].Abandoned)
+                            continue;
                         int newSum = players[i].GetHandSum();
 
                         if (lowestSum > newSum)

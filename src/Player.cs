@@ -92,8 +92,8 @@ namespace Domino
                 networkGamer = gamer as NetworkGamer;
                 try
                 {
-                    gamer.BeginGetProfile(OnGamerProfile, null);
                     temp = gamer;
+                    gamer.BeginGetProfile(OnGamerProfile, null);
                 }
                 catch (Exception excep)
                 {
@@ -695,7 +695,8 @@ namespace Domino
                     try
                     {
                         GamerProfile gProf = temp as GamerProfile;
-                        gamerPictureTex = Texture2D.FromStream(ga.GraphicsDevice, gProf.GetGamerPicture());
+                        using (System.IO.Stream picture = gProf.GetGamerPicture())
+                            gamerPictureTex = Texture2D.FromStream(ga.GraphicsDevice, picture);
                         tex = gamerPictureTex;
                     }
                     catch

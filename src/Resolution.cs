@@ -200,10 +200,10 @@ namespace Domino
 		    {
 		        scaledHeight = newHeight;
 		        scaledWidth = (int)( scaledHeight*virtualAspectRatio + 0.5f );
-		        refreshMatrix = true;
 		    }
 
 		    viewport = new Viewport();
+		    refreshMatrix = true;
 		    // Centres the viewport, leaving black bars on either side.
 		    viewport.X = ( width - scaledWidth )/2;
 		    viewport.Y = ( height - scaledHeight )/2;

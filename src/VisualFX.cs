@@ -467,7 +467,7 @@ namespace Domino
 										 p.GetColor(),
 										 MathHelper.ToRadians(p.Spin),
 										 o,
-										 p.Rad*uvDimOver2Inv,
+										 p.RadScaled*uvDimOver2Inv,
 										 SpriteEffects.None,
 										 layerDepth: 0f );
 				}
@@ -515,9 +515,8 @@ namespace Domino
 						if( scale > 1f )scale = 1f;
 					}
 
-					// A zero velocity gives a NaN direction from Normalize, which would spread
-					// into Pos.
-					Vector2 radVec = Vector2.Normalize( Vel );
+					// A zero velocity has no direction, so it takes no acceleration.
+					Vector2 radVec = Vel == Vector2.Zero? Vector2.Zero : Vector2.Normalize( Vel );
 					Vector2 tangVec = new Vector2( -radVec.Y, radVec.X );
 					radVec *= RadialAccel;
 					tangVec *= TangAccel;

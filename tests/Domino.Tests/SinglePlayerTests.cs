@@ -596,6 +596,16 @@ namespace Domino.Tests
 				Assert.Null(t.Get<WinningAnim>("winningAnim").Winner);
 				t.RunUntil(() => t.State != "RoundOver", 60);
 				Assert.Equal(new[] { 10, 0, 0 }, t.Players.Select(p => p.Score));
+
+				// An abandoned player's hand has gone back to the boneyard: his empty hand does not
+				// take the round, the lowest hand of those still playing does.
+				t.Deal(new[] { t.Tile(0, 1), t.Tile(1, 2) }, new[] { t.Tile(0, 2), t.Tile(2, 3) }, new DominoTile[0]);
+				t.Lay(0, t.Tile(6, 6));
+				t.BoneyardOnly();
+				t.Call("OnPlayerAbandon", t.Players[2]);
+				t.Set("crtTransitionTime", 0.1f);
+				t.RunUntil(() => t.State == "RoundOver", 20);
+				Assert.Same(t.Players[0], t.Get<WinningAnim>("winningAnim").Winner);
 			}
 		}
 

@@ -90,6 +90,14 @@ namespace Domino.Tests
                 harness.WaitFor<MainMenuScreen>();
                 Assert.False(AdjustViewportScreen.GetShowFirstTime());
                 Assert.Equal(0.1f, ReadSettingsFile()[2], 4);
+
+                // A back buffer resized to a narrower shape: the drawing scale follows the viewport.
+                GraphicsDeviceManager graphics = (GraphicsDeviceManager)Get(harness.Game, "graphics");
+                graphics.PreferredBackBufferWidth = 800;
+                graphics.PreferredBackBufferHeight = 600;
+                harness.Step();
+                Assert.Equal(848, Resolution.Viewport.Width);
+                Assert.Equal(848f / Resolution.VirtWidth, Resolution.ScaleMatrix.M11, 4);
             }
 
             // The next start reads the file and, when the intro video ends, shows the main menu.
