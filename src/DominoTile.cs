@@ -28,9 +28,8 @@ namespace Domino
         public const float WidthOver4 = 0.65f;
         public const float HeightOver4 = 1.3f;
         /// <summary>
-        /// This equals HeightOver2 squared, since 2.6 * 2.6 = 6.76. It does not equal WidthOver2
-        /// squared plus HeightOver2 squared, which is 8.45. That makes it the squared half-diagonal
-        /// of the tile.
+        /// This equals WidthOver2 squared plus HeightOver2 squared (1.69 + 6.76 = 8.45), which makes
+        /// it the squared half-diagonal of the tile.
         /// </summary>
         public const float RadOver2Sq = 8.45f;
         /// <summary>

@@ -24,7 +24,7 @@ namespace Domino
         private static readonly float ShadowUMax = (86 - ShadowInset) * ShadowTexWidthInv;
         private static readonly float ShadowVMax = (256 - ShadowInset) * ShadowTexHeightInv;
 
-        private static readonly Vector3 PrimLighColorTurnedTiles  = new Vector3(0.5f);
+        private static readonly Vector3 PrimLightColorTurnedTiles  = new Vector3(0.5f);
         private static readonly Vector3 SecLightColorUsableTiles  = new Vector3(0, 0.4f, 1);
         private static Vector3          lightDirUsableTiles       = new Vector3(0, 1f, 0);
 
@@ -161,7 +161,7 @@ namespace Domino
                 default: 
                 { 
                     if (usable == State.TurnedSide)
-                        ModelFbx.PrimaryLightColor  = PrimLighColorTurnedTiles;
+                        ModelFbx.PrimaryLightColor  = PrimLightColorTurnedTiles;
                     else
                         ModelFbx.PrimaryLightColor  = ModelFbx.UseDefaultLightColor;
 
@@ -204,8 +204,8 @@ namespace Domino
             Vector3 t = new Vector3(Pos.X, Pos.Y - zNorm, shadowZ);
             // Half-extents 2.6 by 1.3 match the tile's hover rectangle, widened by the penumbra so
             // the soft edge falls outside the tile.
-            Vector3 s = z * scale * (2.6f + ShadowPenumbraDim);
-            Vector3 h = x * scale * (1.3f + ShadowPenumbraDim);
+            Vector3 s = z * scale * (HeightOver2 + ShadowPenumbraDim);
+            Vector3 h = x * scale * (WidthOver2 + ShadowPenumbraDim);
             // The four corners map to the shadow sub-rectangle of the texture. The UV bounds run
             // from 10/256 to 76/256 in U and from 210/256 to 246/256 in V, inset 10 pixels from
             // the region edges.
@@ -258,8 +258,7 @@ namespace Domino
                     Vector3 s = Pos;
                     // The flip is an in-place AnimRegular to the current position with an angle
                     // 180 degrees further on.
-                    Anim animNew = new AnimRegular(this, animTime, s.X, s.Y, s.Z, newAngle);
-                    anims.AddLast(animNew);
+                    anims.AddLast(new AnimRegular(this, animTime, s.X, s.Y, s.Z, newAngle));
                 }
             }
         }
@@ -346,7 +345,7 @@ namespace Domino
             {
                 // Overwrites the caller's Z, so the travel always happens at height 8 regardless
                 // of p.Z.
-                p.Z = 8;
+                p.Z = BeforePlaceZ;
                 float distStart = 0;
                 Vector3 pLiftReal = Vector3.Zero;
                 if (pLift != null)
@@ -423,7 +422,7 @@ namespace Domino
         /// </summary>
         public void TranslateSelect(float x, float y, float animTime)
         {
-            anims.AddLast(new AnimSimple(this, animTime, x, y, 5f));
+            anims.AddLast(new AnimSimple(this, animTime, x, y, OnTopOfHandZ));
             anims.AddLast(new AnimWobble(this));    
         }
 
@@ -499,13 +498,13 @@ namespace Domino
                 float dot = Useful.DotProd2D(dx, dy, axis.X, axis.Y);
                 // 2.6 is the half-length of the tile along its long axis, matching the shadow
                 // extent.
-                if (dot < 2.6f && dot > -2.6f) // mouse inside tile on this axis (one axis of rectangle)
+                if (dot < HeightOver2 && dot > -HeightOver2) // mouse inside tile on this axis (one axis of rectangle)
                 {
                     axis = model.ExtractAxis(1);                       // vector3 on smaller dimension
                     dot = Useful.DotProd2D(dx, dy, axis.X, axis.Y);
 
                     // 1.3 is the half-width along the short axis.
-                    if (dot < 1.3f && dot > -1.3f) // mouse inside tile
+                    if (dot < WidthOver2 && dot > -WidthOver2) // mouse inside tile
                         return new InputState.Hover(Pos.Z, true);
                 }
             }

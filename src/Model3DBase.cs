@@ -85,22 +85,22 @@ namespace Domino
         public virtual void RotateYWith(float angleDegrees)
         {
             // rot matrix
-            Matrix rotX = Matrix.CreateRotationY(MathHelper.ToRadians(angleDegrees));
-            matrix = Matrix.Multiply(rotX, matrix);
+            Matrix rotY = Matrix.CreateRotationY(MathHelper.ToRadians(angleDegrees));
+            matrix = Matrix.Multiply(rotY, matrix);
         }
 
         public virtual void RotateZWith(float angleDegrees)
         {
             // rot matrix
-            Matrix rotX = Matrix.CreateRotationZ(MathHelper.ToRadians(angleDegrees));
-            matrix = Matrix.Multiply(rotX, matrix);
+            Matrix rotZ = Matrix.CreateRotationZ(MathHelper.ToRadians(angleDegrees));
+            matrix = Matrix.Multiply(rotZ, matrix);
         }
 
         public virtual void RotateAxisWith(float angleDegrees, Vector3 axis)
         {
             // rot matrix
-            Matrix rotX = Matrix.CreateFromAxisAngle(axis, MathHelper.ToRadians(angleDegrees));
-            matrix = Matrix.Multiply(rotX, matrix);
+            Matrix rot = Matrix.CreateFromAxisAngle(axis, MathHelper.ToRadians(angleDegrees));
+            matrix = Matrix.Multiply(rot, matrix);
         }
 
         public Vector3 ExtractAxis(float x, float y, float z)
