@@ -144,7 +144,7 @@ namespace Domino
 
         /* @const   Pozitia boneyardului */
         static readonly float XMinBoneyard  = -20.02f;
-        static readonly float YMinBoneyard  = 14.04f - BoneyardOffsetY / (float)Math.Cos(0.39269909262657166);
+        static readonly float YMinBoneyard  = 14.04f - BoneyardOffsetY / (float)Math.Cos(FieldInclineAngle);
 
         public static readonly Color TextMessageColor        = new Color(0,  60, 200);
         public static readonly Color TextTimerColor          = new Color(0,  60, 200);
@@ -479,7 +479,7 @@ namespace Domino
                 else if(IsMultiplayer)
                     return players[crtPlayerIdx] == localPlayer;
                 else
-                    return crtPlayerIdx == 0; /* Player-ul 0 e totdeauna cel local in offline mode */
+                    return crtPlayerIdx == HumanPlayerIndex; /* Player-ul 0 e totdeauna cel local in offline mode */
             }
         }
         //------------------------------
@@ -488,7 +488,7 @@ namespace Domino
             if (IsMultiplayer)
                 return player == localPlayer;
             else if (players.Count > 0)
-                return player == players[0];
+                return player == players[HumanPlayerIndex];
             else
                 return false;
         }
@@ -529,7 +529,7 @@ namespace Domino
             get 
             {
                  return new Vector3(Resolution.VirtWidthOver2,
-                                    20 + ticketButtonAnim * 180,
+                                    TicketButtonPosY1 + ticketButtonAnim * (TicketButtonPosY2 - TicketButtonPosY1),
                                     0.5f + ticketButtonAnim * (1-0.5f));
             }
         }
@@ -584,12 +584,12 @@ namespace Domino
                 packetWriter = ((DominoGame)(screenManager.Game)).PacketWriter;
                 packetReader = ((DominoGame)(screenManager.Game)).PacketReader;
                 networkSession.GamerLeft += OnNetworkSessionGamerLeft;
-                int? minScore = networkSession.SessionProperties[5];
-                Player.MinOnBoardScore = minScore.HasValue ? minScore.Value : 10;
+                int? minScore = networkSession.SessionProperties[(int)SessionProp.OptionScoreOnBoard];
+                Player.MinOnBoardScore = minScore.HasValue ? minScore.Value : Player.DefaultOnBoardScore10;
             }
             else
             {
-                Player.MinOnBoardScore = 10;
+                Player.MinOnBoardScore = Player.DefaultOnBoardScore10;
             }
 
             this.controllingPlayerIndex = controllingPlayerIndex;
@@ -603,7 +603,7 @@ namespace Domino
 
             boneyard            = new ArrayR<DominoTile>(0, TotalNumTiles);
             openEnds            = new ArrayR<OpenEnd>(0, 4);
-            players             = new ArrayR<Player>(0, 4);
+            players             = new ArrayR<Player>(0, MaxNumPlayers);
             preSpinnerTiles     = new LinkedList<DominoTile>();
             random              = new Random();
             dynRenderer         = new DynamicRenderer(screenManager);
@@ -624,11 +624,8 @@ namespace Domino
         //============================================================= 
         public void PrepareStartGame()
         {
-            DominoTile tile;
-            
-            foreach (DominoTile e in tiles)
+            foreach (DominoTile tile in tiles)
             {
-                tile = e;
                 tile.ForceRemoveAnims();
                 tile.TranslateTo(0, Resolution.VirtHeight);
             }
@@ -711,8 +708,7 @@ namespace Domino
                     if(players.Count==1)    /* only one player present */
                     {
                         /* Singur in sistem. Adaug un player AI. */
-                        Player pxp = new Player(Point.Zero, string.Format(Resources.AIPlayer, 1));
-                        players.Add(pxp);
+                        players.Add(new Player(Point.Zero, string.Format(Resources.AIPlayer, 1)));
                     }
 
                     foreach (Player p in players)
@@ -752,16 +748,14 @@ namespace Domino
                     {
                         Player player = null;
                         
-                        if (i == 0)
+                        if (i == HumanPlayerIndex)
                         {
                             /* @desc    Cauta gamer-ul conectat care controleaza jocul */
                             bool found = false;
 
                             try
                             {
-                                SignedInGamerCollection all = Gamer.SignedInGamers;
-                                
-                                foreach (SignedInGamer g in all)
+                                foreach (SignedInGamer g in Gamer.SignedInGamers)
                                 {
                                     if (controllingPlayerIndex != null)
                                     {
@@ -959,7 +953,7 @@ namespace Domino
                     }
                     else
                     {
-                        if(crtPlayerIdx == 0)
+                        if(crtPlayerIdx == HumanPlayerIndex)
                         {
                             /* @desc    Player-ul local poate pune doar piesa cu valoarea cea mai mare. */
                             players[crtPlayerIdx].EnableTileThisValorOnly(max);
@@ -1628,22 +1622,22 @@ namespace Domino
         //============================================================ 
         public /* for users of playfield */ Vector3 GetVirtScreenCoordsField(Vector3 pField)
         {
-            Vector3 temp = Resolution.Viewport.Project(pField, matricesSystem.ProjMatrix, matricesSystem.ViewMatrix, matrixField);
-            return Vector3.Transform(temp, Resolution.ScaleMatrixInv);
+            Vector3 screenPos = Resolution.Viewport.Project(pField, matricesSystem.ProjMatrix, matricesSystem.ViewMatrix, matrixField);
+            return Vector3.Transform(screenPos, Resolution.ScaleMatrixInv);
         }
 
         //============================================================= 
         public /* for users of playfield */ Vector3 GetVirtScreenCoordsPlayer(Vector3 pPlayer)
         {
-            Vector3 temp = Resolution.Viewport.Project(pPlayer, matricesSystem.ProjMatrix, matricesSystem.ViewMatrix, matrixPlayers);
-            return Vector3.Transform(temp, Resolution.ScaleMatrixInv);
+            Vector3 screenPos = Resolution.Viewport.Project(pPlayer, matricesSystem.ProjMatrix, matricesSystem.ViewMatrix, matrixPlayers);
+            return Vector3.Transform(screenPos, Resolution.ScaleMatrixInv);
         }
 
         //============================================================= 
         Vector3 GetFieldCoords(Vector3 pVirtScreen)
         {
-            Vector3 temp = Vector3.Transform(pVirtScreen, Resolution.ScaleMatrix);
-            return Resolution.Viewport.Unproject(temp, matricesSystem.ProjMatrix, matricesSystem.ViewMatrix, matrixField);
+            Vector3 screenPos = Vector3.Transform(pVirtScreen, Resolution.ScaleMatrix);
+            return Resolution.Viewport.Unproject(screenPos, matricesSystem.ProjMatrix, matricesSystem.ViewMatrix, matrixField);
         }
 
         //============================================================ 
@@ -1712,7 +1706,7 @@ namespace Domino
 
             // The usable screen area leaves 127 virtual pixels at the top and bottom for the
             // player interface.
-            Useful.Limits limits = new Useful.Limits(0, 127, Resolution.VirtWidth, Resolution.VirtHeight - 127);
+            Useful.Limits limits = new Useful.Limits(0, Player.HeightItf, Resolution.VirtWidth, Resolution.VirtHeight - Player.HeightItf);
 
             float minX = (a.X < b.X ? a.X : b.X);
             float maxX = (c.X > d.X ? c.X : d.X);
@@ -1792,10 +1786,10 @@ namespace Domino
         //============================================================== 
         bool AllTilesChosenByFirstPlayer()
         {
-            Player tempPlayer = players[dealPlayersOrder.Last.Value];
+            Player firstPlayer = players[dealPlayersOrder.Last.Value];
             // The draw is done in turns until the first-ordered player has seven tiles. The
             // remaining tiles are then handed out automatically.
-            return tempPlayer.Abandoned || tempPlayer.NumTiles == NumTilesPerPlayer;    /* all tiles chosen by the first player */
+            return firstPlayer.Abandoned || firstPlayer.NumTiles == NumTilesPerPlayer;    /* all tiles chosen by the first player */
         }
 
         //============================================================== 
@@ -1967,20 +1961,20 @@ namespace Domino
                 }
             }
             
-            Player prim = players[crtPlayerIdx];
+            Player crtPlayer = players[crtPlayerIdx];
             int idx = random.Next(boneyard.Count);
             DominoTile tile = boneyard[idx];
-            bool enable = IsLocal(prim);
+            bool enable = IsLocal(crtPlayer);
 
             ReplaceTileSystemOfReference(tile, false);
 
             if (!IsSimulated)
             {
-                prim.AddTile(tile, enable, DealTileTime);
+                crtPlayer.AddTile(tile, enable, DealTileTime);
                 SoundEngine.PlaySFX(AssetsLibrary.SFX.DealTile);
             }
             else
-                prim.AddTile(tile, enable, 0);
+                crtPlayer.AddTile(tile, enable, 0);
 
             boneyard.RemAt(idx);
             crtTransitionTime = DealNextTileTime;
@@ -1989,15 +1983,15 @@ namespace Domino
         //============================================================== 
         void PlaceFirstTile(DominoTile tile)
         {
-            Player prim = CrtPlayer;
+            Player crtPlayer = CrtPlayer;
             
             /* Animatie de aducere spre player si trecerea din sistemul
                de referinta al playerului in cel central */
             Vector3? destVirtScreen;
             if (!selectedTileReady)
             {
-                Vector2 position = prim.GetDefaultTilePos(tile, true);
-                Vector3 position2 = new Vector3(position.X, position.Y, 5f);
+                Vector2 position = crtPlayer.GetDefaultTilePos(tile, true);
+                Vector3 position2 = new Vector3(position.X, position.Y, DominoTile.OnTopOfHandZ);
 
                 destVirtScreen = ReplacePointSystemOfReference(position2, true);
             }
@@ -2005,13 +1999,13 @@ namespace Domino
                 destVirtScreen = null;
 
             /* Rotirea si translatarea catre pozitia de start */
-            Vector3 centraPos = prim.GetCentralStandardTilePos();
-            centraPos = ReplacePointSystemOfReference(centraPos, true);
+            Vector3 centralPos = crtPlayer.GetCentralStandardTilePos();
+            centralPos = ReplacePointSystemOfReference(centralPos, true);
 
             ReplaceTileSystemOfReference(tile, true);
             tile.TranslateRotatePlace(new Vector3(0, FieldTilesOffsetY, 0), 
-                destVirtScreen, 0, IsSimulated ? 0.0f : TileSpeed, centraPos, MinPlaceTileTime, out crtTransitionTime);
-            tile.SetUsable(DominoTile.State.Used, prim.SideSign);
+                destVirtScreen, 0, IsSimulated ? 0.0f : TileSpeed, centralPos, MinPlaceTileTime, out crtTransitionTime);
+            tile.SetUsable(DominoTile.State.Used, crtPlayer.SideSign);
             RefreshBoundaries(tile, true);
 
             /* Add numbers */
@@ -2044,26 +2038,26 @@ namespace Domino
             if (attachData == null)
                 attachData = openEnd.AttachData;
             
-            Player prim = CrtPlayer;
+            Player crtPlayer = CrtPlayer;
             
             Vector3? destVirtScreen;
             if (!selectedTileReady)
             {
-                Vector2 position = prim.GetDefaultTilePos(tile, true);
-                Vector3 position2 = new Vector3(position, 5f);
+                Vector2 position = crtPlayer.GetDefaultTilePos(tile, true);
+                Vector3 position2 = new Vector3(position, DominoTile.OnTopOfHandZ);
                 destVirtScreen = ReplacePointSystemOfReference(position2, true);
             }
             else
                 destVirtScreen = null;
 
             /* Rotirea si translatarea catre pozitia de start */
-            Vector3 centraPos = prim.GetCentralStandardTilePos();
-            centraPos = ReplacePointSystemOfReference(centraPos, true);
+            Vector3 centralPos = crtPlayer.GetCentralStandardTilePos();
+            centralPos = ReplacePointSystemOfReference(centralPos, true);
 
             float speed = IsSimulated ? 0 : TileSpeed;
 
             ReplaceTileSystemOfReference(tile, true);
-            tile.SetUsable(DominoTile.State.Used, prim.SideSign);
+            tile.SetUsable(DominoTile.State.Used, crtPlayer.SideSign);
             
             if (spinnerTile == null)
             {
@@ -2072,71 +2066,71 @@ namespace Domino
                     /* Prima dubla devine spinner: se stabilesc ramurile tuturor capetelor
                        in functie de directia capatului la care se ataseaza. */
                     
-                    OpenEnd secondKt = (openEnds[0] != openEnd ? openEnds[0] : openEnds[1]);
-                    OpenEnd thirdKt = new OpenEnd(tile, tile.BigNumber, 1);
-                    OpenEnd fourthKt = new OpenEnd(tile, tile.BigNumber, 3);
+                    OpenEnd secondEnd = (openEnds[0] != openEnd ? openEnds[0] : openEnds[1]);
+                    OpenEnd thirdEnd = new OpenEnd(tile, tile.BigNumber, 1);
+                    OpenEnd fourthEnd = new OpenEnd(tile, tile.BigNumber, 3);
 
                     float signXtoFace;
-                    DominoTileBase.Branch sinnerSide;
+                    DominoTileBase.Branch spinnerSide;
                     Vector2 openEndDir = attachData.GetAxis();
                     if (openEndDir.X < 0)
                     {
                         signXtoFace = 1;
-                        sinnerSide  = DominoTileBase.Branch.Up;
+                        spinnerSide  = DominoTileBase.Branch.Up;
                         openEnd.SetBranch(DominoTileBase.Branch.Down);
-                        secondKt.SetBranch(DominoTileBase.Branch.Up);
-                        thirdKt.SetBranch(DominoTileBase.Branch.Right);
-                        fourthKt.SetBranch(DominoTileBase.Branch.Left);
+                        secondEnd.SetBranch(DominoTileBase.Branch.Up);
+                        thirdEnd.SetBranch(DominoTileBase.Branch.Right);
+                        fourthEnd.SetBranch(DominoTileBase.Branch.Left);
                     }
                     else if (openEndDir.X > 0)
                     {
                         signXtoFace = -1;
-                        sinnerSide = DominoTileBase.Branch.Down;
+                        spinnerSide = DominoTileBase.Branch.Down;
                         openEnd.SetBranch(DominoTileBase.Branch.Up);
-                        secondKt.SetBranch(DominoTileBase.Branch.Down);
-                        thirdKt.SetBranch(DominoTileBase.Branch.Left);
-                        fourthKt.SetBranch(DominoTileBase.Branch.Right);
+                        secondEnd.SetBranch(DominoTileBase.Branch.Down);
+                        thirdEnd.SetBranch(DominoTileBase.Branch.Left);
+                        fourthEnd.SetBranch(DominoTileBase.Branch.Right);
                     }
                     else if (openEndDir.Y < 0)
                     {
                         signXtoFace = 1;
-                        sinnerSide = DominoTileBase.Branch.Left;
+                        spinnerSide = DominoTileBase.Branch.Left;
                         openEnd.SetBranch(DominoTileBase.Branch.Right);
-                        secondKt.SetBranch(DominoTileBase.Branch.Left);
-                        thirdKt.SetBranch(DominoTileBase.Branch.Up);
-                        fourthKt.SetBranch(DominoTileBase.Branch.Down);
+                        secondEnd.SetBranch(DominoTileBase.Branch.Left);
+                        thirdEnd.SetBranch(DominoTileBase.Branch.Up);
+                        fourthEnd.SetBranch(DominoTileBase.Branch.Down);
                     }
                     else
                     {
-                        // In this case the lateral ends thirdKt and fourthKt keep no explicit
+                        // In this case the lateral ends thirdEnd and fourthEnd keep no explicit
                         // branch.
                         signXtoFace = -1;
-                        sinnerSide = DominoTileBase.Branch.Right;
+                        spinnerSide = DominoTileBase.Branch.Right;
                         openEnd.SetBranch(DominoTileBase.Branch.Left);
-                        secondKt.SetBranch(DominoTileBase.Branch.Right);
+                        secondEnd.SetBranch(DominoTileBase.Branch.Right);
                     }
 
-                    openEnds.Add(thirdKt);
-                    openEnds.Add(fourthKt);
+                    openEnds.Add(thirdEnd);
+                    openEnds.Add(fourthEnd);
                     spinnerTile = tile;
                     
                     /* Offset-ul trebuie calculat inainte si trebuie actualizate toate
                        piesele in pozitiile lor noi. (@ins: 22.08.2012) */
-                    float offsetRatio = 8f - (float)preSpinnerTiles.Count;
+                    float offsetRatio = DominoTile.BranchNormalLimit - preSpinnerTiles.Count;
                     if (offsetRatio < 0)
                     {
                         offsetRatio = -offsetRatio;
-                        if (offsetRatio > 1.75f)
-                            offsetRatio = 1.75f;
+                        if (offsetRatio > DominoTile.MaxOffset)
+                            offsetRatio = DominoTile.MaxOffset;
                         offsetLeftRight = offsetRatio * signXtoFace;
                     }
                     else
                         offsetLeftRight = 0;
 
-                    attachData.TranslateTo(offsetLeftRight * 5.2f, FieldTilesOffsetY);
+                    attachData.TranslateTo(offsetLeftRight * DominoTile.Height, FieldTilesOffsetY);
 
                     spinnerTile.TranslateRotatePlace(attachData.Pos, destVirtScreen,
-                                            attachData.Angle, speed, centraPos, MinPlaceTileTime, out crtTransitionTime);
+                                            attachData.Angle, speed, centralPos, MinPlaceTileTime, out crtTransitionTime);
                     RefreshBoundaries(tile, true);
 
                     int prev = spinnerTile.BigNumber;
@@ -2144,10 +2138,10 @@ namespace Domino
                     
                     // The chain is walked outward from the spinner, so it is reversed when the
                     // spinner joins at its last tile.
-                    IEnumerable<DominoTile> ieraTemp = openEnd.Tile == preSpinnerTiles.Last.Value ? preSpinnerTiles.Reverse() : preSpinnerTiles;
-                    foreach (DominoTile currentTile in ieraTemp)
+                    IEnumerable<DominoTile> chainFromSpinner = openEnd.Tile == preSpinnerTiles.Last.Value ? preSpinnerTiles.Reverse() : preSpinnerTiles;
+                    foreach (DominoTile currentTile in chainFromSpinner)
                     {
-                        attachData = currentTile.ComputeAttachData(prevAttachLoc, prev, sinnerSide, spinnerTile, offsetLeftRight);
+                        attachData = currentTile.ComputeAttachData(prevAttachLoc, prev, spinnerSide, spinnerTile, offsetLeftRight);
                         
                         prev = currentTile.HasNumber(prev);
                         prevAttachLoc = attachData.ComputeAttachLocation(prev, 0);
@@ -2164,11 +2158,11 @@ namespace Domino
 
                     preSpinnerTiles.Clear();
                     openEnd.Reset(tile, tile.HasNumber(openEnd.Number), -1);
-                    secondKt.ResetAttachLocation();
-                    thirdKt.ResetAttachLocation();
-                    fourthKt.ResetAttachLocation();
+                    secondEnd.ResetAttachLocation();
+                    thirdEnd.ResetAttachLocation();
+                    fourthEnd.ResetAttachLocation();
                     openEnd.RemoveExceptLast();
-                    secondKt.PrependSpinner(tile);
+                    secondEnd.PrependSpinner(tile);
                 }
                 else
                 {
@@ -2180,7 +2174,7 @@ namespace Domino
                         preSpinnerTiles.AddLast(tile);
 
                     tile.TranslateRotatePlace(attachData.Pos, destVirtScreen,
-                                            attachData.Angle, speed, centraPos, MinPlaceTileTime, out crtTransitionTime);
+                                            attachData.Angle, speed, centralPos, MinPlaceTileTime, out crtTransitionTime);
                     
                     RefreshBoundaries(tile, false);
 
@@ -2194,7 +2188,7 @@ namespace Domino
             else
             {
                 tile.TranslateRotatePlace(attachData.Pos, destVirtScreen,
-                                            attachData.Angle, speed, centraPos, MinPlaceTileTime, out crtTransitionTime);
+                                            attachData.Angle, speed, centralPos, MinPlaceTileTime, out crtTransitionTime);
                 
                 RefreshBoundaries(tile, false);
 
@@ -2642,12 +2636,12 @@ namespace Domino
 
                 do{
                     bool button;
-                    bool pressed;
+                    bool changed;
 
-                    button      = input.IsLeftMouseButtonPress(out pressed);
+                    button      = input.IsLeftMouseButtonPress(out changed);
                     Vector2 mp  = input.MousePosScreenSpace;
 
-                    if (button && pressed)
+                    if (button && changed)
                     {
                         /* Click pe butonul de abandon */
                         if (localPlayer != null && localPlayer.OverAbandonBttn(mp))
@@ -2665,7 +2659,7 @@ namespace Domino
                             uiUsed = true;
                         }
                     }
-                    else if (!button && !pressed)
+                    else if (!button && !changed)
                     {
                         /* Hover pe butonul de abandon */
                         if (localPlayer != null && localPlayer.OverAbandonBttn(mp))
@@ -2733,13 +2727,13 @@ namespace Domino
                     return;
                 }
 
-                bool mouseTouching;
-                bool buttonPressed = input.IsLeftMouseButtonPress(out mouseTouching);
+                bool changed;
+                bool buttonPressed = input.IsLeftMouseButtonPress(out changed);
                 Vector2 p = input.MousePosViewSpace;
                 bool mouseOverElement = false;
 
                 // Only hover or a new press is handled. Equal flags rule out other mouse states.
-                if (buttonPressed == mouseTouching)
+                if (buttonPressed == changed)
                 {
                     dealCrtBoneyardTileIdx = -1;
                     // The search goes from the last boneyard tile back, so the topmost tile under
@@ -2763,14 +2757,14 @@ namespace Domino
         //============================================================ 
         void HandleMouseInputOnTiles(InputState input)
         {
-            bool buttonTouching;
-            bool buttonPress = input.IsLeftMouseButtonPress(out buttonTouching);
+            bool changed;
+            bool buttonPress = input.IsLeftMouseButtonPress(out changed);
             Vector2 p = input.MousePosViewSpace;
             bool mouseOverElement = false;
 
             if (buttonPress)
             {
-                if (buttonTouching)
+                if (changed)
                 {
                     DeselectCurrentTile();
 
@@ -2813,7 +2807,7 @@ namespace Domino
             }
             else            // live 'hover'
             {
-                if (buttonTouching)
+                if (changed)
                 {
                     /* Piesa eliberata se ataseaza la cel mai apropiat capat. */
                     if (CrtSelectedTile != null)
@@ -2824,10 +2818,8 @@ namespace Domino
                         float smallest = float.MaxValue;
                         OpenEnd whoIsBest = null;
 
-                        foreach (OpenEnd e in openEnds)
+                        foreach (OpenEnd end in openEnds)
                         {
-                            OpenEnd end = e;
-
                             if (end.AttachData == null)
                                 continue;
 
@@ -3088,7 +3080,7 @@ namespace Domino
         bool HandleArrangeTilesInput(InputState input, PlayerIndex playerIndex)
         {
 
-            Player player = IsMultiplayer ? localPlayer : players[0];
+            Player player = IsMultiplayer ? localPlayer : players[HumanPlayerIndex];
             if (player == null)
                 return false;
 
@@ -3200,7 +3192,7 @@ namespace Domino
 
             if (thisPlayer == null)
             {
-                thisPlayer = IsMultiplayer ? localPlayer : players[0];
+                thisPlayer = IsMultiplayer ? localPlayer : players[HumanPlayerIndex];
                 if (thisPlayer == null)
                     return;
             }
@@ -3418,11 +3410,11 @@ namespace Domino
             {
                 // The tile's index in the fixed tiles array identifies it on the wire. All peers
                 // build this array in the same order in the constructor.
-                int tileLoaction = -1;
+                int tileIdx = -1;
                 for (int i = tiles.Length - 1; i >= 0; i--)
                     if (tilePlaced == tiles[i])
                     {
-                        tileLoaction = i;
+                        tileIdx = i;
                         break;
                     }
 
@@ -3431,19 +3423,19 @@ namespace Domino
                     // The open end is found by searching for the placed tile. PlaceTile has
                     // already reset that end to the new tile, so its index is the end the tile was
                     // attached to.
-                    int openEnd = -1;
+                    int openEndIdx = -1;
                     for (int i = 0; i < openEnds.Count; i++)
                         if (openEnds[i].Tile == tilePlaced)
                         {
-                            openEnd = i;
+                            openEndIdx = i;
                             break;
                         }
 
-                    pp = new PlayerPackage(PlayerPackage.DescFlag.PlaceTile, tileLoaction, openEnd);
+                    pp = new PlayerPackage(PlayerPackage.DescFlag.PlaceTile, tileIdx, openEndIdx);
                 }
                 else
                 {
-                    pp = new PlayerPackage(PlayerPackage.DescFlag.PlaceFirstTile, tileLoaction, -1);
+                    pp = new PlayerPackage(PlayerPackage.DescFlag.PlaceFirstTile, tileIdx, -1);
                 }
             }
             else
@@ -3464,10 +3456,8 @@ namespace Domino
             int tag = lp.Tag != null ? (int)lp.Tag : -1;
             int id = lp.Id;                 /* @ins    08.09.2012 */
            
-            const PlayerPackage.DescFlag flag = PlayerPackage.DescFlag.Abandoned;
-
             PlayerPackage pp;
-            pp = new PlayerPackage(flag, tag, id);
+            pp = new PlayerPackage(PlayerPackage.DescFlag.Abandoned, tag, id);
             pp.WritePackage(packetWriter);
             LocalGamer.SendData(packetWriter, SendDataOptions.ReliableInOrder);
         }
@@ -3521,8 +3511,7 @@ namespace Domino
 
             pp.WritePackage(packetWriter);
 
-            NetworkGamer host = networkSession.Host;
-            localGamer.SendData(packetWriter, SendDataOptions.ReliableInOrder, host);
+            localGamer.SendData(packetWriter, SendDataOptions.ReliableInOrder, networkSession.Host);
         }
 
         //============================================================= 
@@ -3547,10 +3536,8 @@ namespace Domino
 
             /* Primul random seed din pachete */
             bool historyStartSaved = false;
-            foreach (PlayerPackage e in packages)
+            foreach (PlayerPackage p in packages)
             {
-                PlayerPackage p = e;
-                
                 if (p.Flag == PlayerPackage.DescFlag.RandomSeed)
                 {
                     pp = new PlayerPackage(PlayerPackage.DescFlag.HistoryRandomSeed,
@@ -3564,10 +3551,8 @@ namespace Domino
             if(historyStartSaved)
             {
                 /* Istoricul mutarilor de pana acum */
-                foreach (PlayerPackage e in packages)
+                foreach (PlayerPackage p in packages)
                 {
-                    PlayerPackage p = e;
-                    
                     if(p.Flag == PlayerPackage.DescFlag.PlaceFirstTile
                         || p.Flag == PlayerPackage.DescFlag.PlaceTile
                         || p.Flag == PlayerPackage.DescFlag.PlaceNone )
@@ -3810,19 +3795,19 @@ namespace Domino
                 
                 if (!g.HasLeftSession)
                 {
-                    LocalNetworkGamer mysefl = LocalGamer;
+                    LocalNetworkGamer localGamer = LocalGamer;
 
                     // Voice is off if either side has muted. The peer is told our choice, where 0
                     // means muted.
                     if (mg.ByHim || mg.ByMe)
-                        mysefl.EnableSendVoice(g, false);
+                        localGamer.EnableSendVoice(g, false);
                     else
-                        mysefl.EnableSendVoice(g, true);
+                        localGamer.EnableSendVoice(g, true);
 
-                    PlayerPackage pp = new PlayerPackage(PlayerPackage.DescFlag.Mute, mysefl.Id,
+                    PlayerPackage pp = new PlayerPackage(PlayerPackage.DescFlag.Mute, localGamer.Id,
                          mute ? 0 : 1);
                     pp.WritePackage(packetWriter);
-                    mysefl.SendData(packetWriter, SendDataOptions.ReliableInOrder, g);
+                    localGamer.SendData(packetWriter, SendDataOptions.ReliableInOrder, g);
                 }
             }
             catch { }
@@ -3849,12 +3834,12 @@ namespace Domino
 
                 if (!g.HasLeftSession)
                 {
-                    LocalNetworkGamer mysefl = LocalGamer;
+                    LocalNetworkGamer localGamer = LocalGamer;
 
                     if (mg.ByHim || mg.ByMe)
-                        mysefl.EnableSendVoice(g, false);
+                        localGamer.EnableSendVoice(g, false);
                     else
-                        mysefl.EnableSendVoice(g, true);
+                        localGamer.EnableSendVoice(g, true);
                 }
             }
             catch { }
@@ -3953,10 +3938,8 @@ namespace Domino
                 {
                     bool checkLateralEnds = HasSpinnerLateralSides();
 
-                    foreach (DominoTile e in available)
+                    foreach (DominoTile tile in available)
                     {
-                        DominoTile tile = e;
-
                         int idx;
                         int val = AICalculateBestMove(tile, out idx, checkLateralEnds);
 
@@ -4083,14 +4066,14 @@ namespace Domino
                     else
                     {
                         /* Wait till all non-spectator players sent their tickets */
-                        int sus = 0;
+                        int numNonSpectators = 0;
                         foreach (NetworkGamer g in networkSession.AllGamers)
                         {
                             if (!IsSpectator(g))
-                                ++sus;
+                                ++numNonSpectators;
                         }
 
-                        if (tickets.Count == sus)
+                        if (tickets.Count == numNonSpectators)
                         {
                             StartRound(true);
                         }
@@ -4184,9 +4167,8 @@ namespace Domino
                             {
                                 float d = 0;
                                 
-                                foreach(Player p in players)
+                                foreach(Player player in players)
                                 {
-                                    Player player = p;
                                     if (player.Abandoned)
                                         continue;
                                     DominoTile tile = player.GetTile(0);
@@ -4213,9 +4195,8 @@ namespace Domino
                             {
                                 if (timeGoToNext < RemoveOrderTilesTime)
                                 {
-                                    foreach (Player p in players)
+                                    foreach (Player player in players)
                                     {
-                                        Player player = p;
                                         if (player.Abandoned)
                                             continue;
                                         DominoTile tile = player.GetTile(0);
@@ -4231,9 +4212,8 @@ namespace Domino
                         /* Se termina tranzitia */
                         if (timeGoToNext <= 0)
                         {
-                            foreach (Player p in players)
+                            foreach (Player player in players)
                             {
-                                Player player = p;
                                 player.RemAllTiles();
                             }
 
@@ -4400,9 +4380,8 @@ namespace Domino
                             bool retractProgress = false;
                             if (crtTransitionTime == WaitRetractAbandonedPlayers)
                             {
-                                foreach(Player p in players)
+                                foreach(Player player in players)
                                 {
-                                    Player player = p;
                                     if (player.Abandoned && !player.CheckAbandonComplete())
                                     {
                                         retractProgress = true;
@@ -4415,9 +4394,8 @@ namespace Domino
                                     * abandoned players were retracted */
                                     int cnt = 0;
                                     Player remainedPlayer = null;
-                                    foreach(Player p in players)
+                                    foreach(Player player in players)
                                     {
-                                        Player player = p;
                                         if (!player.Abandoned)
                                         {
                                             cnt++;
@@ -4452,9 +4430,8 @@ namespace Domino
                             }
                             else
                             {
-                                foreach(Player p in players)
+                                foreach(Player player in players)
                                 {
-                                    Player player = p;
                                     if (player.IsRearranging)
                                     {
                                         if (player.UpdateRearrange(dt))
@@ -4484,9 +4461,8 @@ namespace Domino
                                 else if (!CheckForEndRound())
                                 {
                                     bool retractPending = false;
-                                    foreach(Player p in players)
+                                    foreach(Player player in players)
                                     {
-                                        Player player = p;
                                         if (player.Abandoned && !player.CheckAbandonComplete())
                                             retractPending = true;
                                     }
@@ -4549,17 +4525,17 @@ namespace Domino
                         if (dealCrtBoneyardTileIdx == DealCheckHasMove
                             && (pyr = CrtPlayer).AllTilesAnimOver())
                         {
-                            bool thisPlayerSkip;
-                            // Here thisPlayerSkip is true when the player can play. Without a move
-                            // and with tiles left, the player draws again.
+                            bool hasPossibleMoves;
+                            // An abandoned player counts as having a move. Without a move and with
+                            // tiles left, the player draws again.
                             if (pyr.Abandoned)
-                                thisPlayerSkip = true;
+                                hasPossibleMoves = true;
                             else if (thisPlayerLocal)
-                                thisPlayerSkip = pyr.EnableTiles(openEnds);
+                                hasPossibleMoves = pyr.EnableTiles(openEnds);
                             else
-                                thisPlayerSkip = pyr.HasPossibleMoves(openEnds);
+                                hasPossibleMoves = pyr.HasPossibleMoves(openEnds);
 
-                            if (!thisPlayerSkip)
+                            if (!hasPossibleMoves)
                             {
                                 if (boneyard.Count > 0)
                                 {
@@ -4645,9 +4621,8 @@ namespace Domino
                             {
                                 if (previousGameWinner == null)
                                 {
-                                    foreach(Player p in players)
+                                    foreach(Player player in players)
                                     {
-                                        Player player = p;
                                         if (!player.Abandoned)
                                         {
                                             previousGameWinner = player;
@@ -4757,9 +4732,8 @@ namespace Domino
             /* Shadows are drawn without writing the z-buffer */
             ga.GraphicsDevice.DepthStencilState = DepthStencilState.None;
 
-            foreach (DominoTile t in tiles)
+            foreach (DominoTile tile in tiles)
             {
-                DominoTile tile = t;
                 // Only boneyard tiles and placed tiles use field space. Hand tiles are drawn in
                 // player space.
                 if (boneyard.FindByValue(tile) >= 0 || tile.Usable == DominoTile.State.Used)
@@ -4771,9 +4745,8 @@ namespace Domino
             /* Draw tiles */
             ga.GraphicsDevice.DepthStencilState = DepthStencilState.Default;
 
-            foreach(DominoTile t in tiles)
+            foreach(DominoTile tile in tiles)
             {
-                DominoTile tile = t;
                 ga.WorldMatrix = boneyard.FindByValue(tile) >= 0 ||
                              tile.Usable == DominoTile.State.Used
                              ? matrixField : matrixPlayers;
@@ -4843,7 +4816,7 @@ namespace Domino
                     if (timeGoToNext > 0)
                     {
                         Useful.DrawStringCentered(ga, string.Format(Resources.RoundNumber, roundNumber),
-                        ga.GameFont, Resolution.VirtWidthOver2, Resolution.VirtHeightOver2 - MinScoreToWinGame, 1, 
+                        ga.GameFont, Resolution.VirtWidthOver2, Resolution.VirtHeightOver2 - 200, 1, 
                             TextMessageColor);
                     }
                 }
@@ -4863,7 +4836,7 @@ namespace Domino
                 else
                 {
                     Useful.DrawStringCentered(ga, Resources.RoundOver,
-                        ga.GameFont, Resolution.VirtWidthOver2, Resolution.VirtHeightOver2 - MinScoreToWinGame, 1,
+                        ga.GameFont, Resolution.VirtWidthOver2, Resolution.VirtHeightOver2 - 200, 1,
                             TextMessageColor);
                 }
             }
@@ -4875,7 +4848,7 @@ namespace Domino
                 }
                 else
                 {
-                    Useful.DrawStringCentered(ga, Resources.GameOver, ga.GameFont, Resolution.VirtWidthOver2, Resolution.VirtHeightOver2 - MinScoreToWinGame, 1,
+                    Useful.DrawStringCentered(ga, Resources.GameOver, ga.GameFont, Resolution.VirtWidthOver2, Resolution.VirtHeightOver2 - 200, 1,
                             TextMessageColor);
                 }
             }
@@ -4901,7 +4874,7 @@ namespace Domino
             {
                 /* show the time remaining */
                 Useful.DrawStringCentered(ga, timeGoToNext.ToString("F0"), ga.MainFont,
-                    Resolution.VirtWidthOver2, FieldLowMoveSpeed, DealTileTime, TextTimerColor);
+                    Resolution.VirtWidthOver2, 10, 0.8f, TextTimerColor);
             }
         }
 
@@ -4921,7 +4894,7 @@ namespace Domino
                     if (openEnd.AttachData != null)
                     {
                         bool useAlphaBlending = !selectedTileReady || crtOpenEnd != null && crtOpenEnd != openEnd;
-                        DominoHighlight.SendToDraw(openEnd.AttachData, -1, useAlphaBlending, dynRenderer);
+                        DominoHighlight.SendToDraw(openEnd.AttachData, DominoHighlight.FuturePosition, useAlphaBlending, dynRenderer);
                     }
                 }
 
@@ -4951,14 +4924,14 @@ namespace Domino
             /* Draw selected boneyard tile */
             if (IsCrtPlayerLocal && dealCrtBoneyardTileIdx >= 0)
             {
-                DominoHighlight.SendToDraw(boneyard[dealCrtBoneyardTileIdx], DealCheckHasMove, false, dynRenderer);
+                DominoHighlight.SendToDraw(boneyard[dealCrtBoneyardTileIdx], DominoHighlight.SelectionBrackets, false, dynRenderer);
                 wasEntered = true;
             }
 
             /* Draw spinner */
             if (spinnerTile != null && (spinnerTile.AnimOver || spinnerTile.AnimIsJump))
             {
-                DominoHighlight.SendToDraw(spinnerTile, -40, false, dynRenderer);
+                DominoHighlight.SendToDraw(spinnerTile, DominoHighlight.SpinnerPin, false, dynRenderer);
                 wasEntered = true;
             }
 
