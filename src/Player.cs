@@ -55,7 +55,7 @@ namespace Domino
         private float abandoned;
         private ArrayR<DominoTile> tiles;
         private Texture2D gamerPictureTex;
-        private object temp;
+        private object gamerOrProfile;
         public string Gamertag { get { return gamertag; } }
         public NetworkGamer Gamer { get { return networkGamer; } }
         public int Score { get { return score; } }
@@ -79,8 +79,8 @@ namespace Domino
 
         /// <summary>
         /// gamerOrGamertag is either a Gamer or a string. For a Gamer, the profile is fetched
-        /// asynchronously and temp holds the gamer until OnGamerProfile replaces it with the
-        /// profile.
+        /// asynchronously and gamerOrProfile holds the gamer until OnGamerProfile replaces it with
+        /// the profile.
         /// </summary>
         public Player(Point relativeViewSpacePos, object gamerOrGamertag)
         {
@@ -92,18 +92,18 @@ namespace Domino
                 networkGamer = gamer as NetworkGamer;
                 try
                 {
-                    temp = gamer;
+                    gamerOrProfile = gamer;
                     gamer.BeginGetProfile(OnGamerProfile, null);
                 }
                 catch (Exception excep)
                 {
                     string excep_ = excep.Message;
-                    temp = null;
+                    gamerOrProfile = null;
                 }
             }
 
             ResetAbandon();
-            tiles = new ArrayR<DominoTile>(0, 7);
+            tiles = new ArrayR<DominoTile>(0, PlayField.NumTilesPerPlayer);
             ResetPlayerPos(relativeViewSpacePos);
         }
 
@@ -114,7 +114,7 @@ namespace Domino
                 gamerPictureTex.Dispose();
                 gamerPictureTex = null;
             }
-            if (temp != null) temp = null;
+            if (gamerOrProfile != null) gamerOrProfile = null;
         }
 
         /// <summary>
@@ -275,11 +275,9 @@ namespace Domino
 
         public void EnableTileThisValorOnly(int valor)
         {
-            DominoTile.State tileStateForValorOne = (DominoTile.State.Usable);
-            DominoTile.State tileStateForValorNotOne = (DominoTile.State.TurnedSide);
             foreach (DominoTile tile in tiles)
-                if (tile.Valor == valor) tile.SetUsable(tileStateForValorOne, SideSign);
-                else tile.SetUsable(tileStateForValorNotOne, SideSign);
+                if (tile.Valor == valor) tile.SetUsable(DominoTile.State.Usable, SideSign);
+                else tile.SetUsable(DominoTile.State.TurnedSide, SideSign);
         }
 
         /// <summary>
@@ -312,8 +310,8 @@ namespace Domino
 
         public void DisableAllTiles(bool localPlayer)
         {
-            DominoTile.State finalStype = localPlayer ? DominoTile.State.TurnedSide : DominoTile.State.TurnedBack;
-            foreach (DominoTile tile in tiles) tile.SetUsable(finalStype, SideSign);
+            DominoTile.State finalState = localPlayer ? DominoTile.State.TurnedSide : DominoTile.State.TurnedBack;
+            foreach (DominoTile tile in tiles) tile.SetUsable(finalState, SideSign);
         }
 
         public void RevealAllTiles(float animTime)
@@ -531,7 +529,7 @@ namespace Domino
                 {
                     tile.ForceRemoveAnims();
                     Vector3 pos = tile.Pos;
-                    tile.TranslateTo(pos.X, pos.Y + moveY, -0, 1);
+                    tile.TranslateTo(pos.X, pos.Y + moveY, 0, 1);
                 }
             }
         }
@@ -601,8 +599,8 @@ namespace Domino
             if (prev <= DeployAnimPhase)
             {
                 // out of deploy phase
-                float peak = DeployAnimPhase - DeployRetractAnimTime - abandoned;
-                if (peak >= 0)
+                float overshoot = DeployAnimPhase - DeployRetractAnimTime - abandoned;
+                if (overshoot >= 0)
                 {
                     ResetAbandon();
                     posResetOver = false;
@@ -610,22 +608,22 @@ namespace Domino
                     // steps cannot pile up. corner and upLeftCorner move by the same amount to
                     // stay aligned with pos.
                     float round = SideSign * Resolution.VirtWidthOver2;
-                    float retractDistance = round - pos.X;
+                    float snapDistance = round - pos.X;
                     pos.X = round;
-                    corner.X += retractDistance;
-                    upLeftCorner.X += retractDistance;
+                    corner.X += snapDistance;
+                    upLeftCorner.X += snapDistance;
                 }
                 else MoveDeployRetract(dt, 1);
             }
             else if (prev <= RetractAnimPhase)
             {
                 // out of retract phase
-                float peak = RetractAnimPhase - DeployRetractAnimTime - abandoned;
-                if (peak >= 0)
+                float overshoot = RetractAnimPhase - DeployRetractAnimTime - abandoned;
+                if (overshoot >= 0)
                 {
                     // The part of dt past the end of the retract phase is carried into the deploy
                     // move, so the total horizontal travel stays exact.
-                    dt -= peak;
+                    dt -= overshoot;
                     abandoned = DeployAnimPhase;
                     // The panel switches to the other vertical corner while it is hidden off the
                     // side. relPos.Y here holds the view-space sign (+1 or -1), not the 0/1 corner
@@ -635,10 +633,10 @@ namespace Domino
 
                     // Maps the sign back to a 0/1 corner index: +1 gives 0 (top row), -1 gives 1
                     // (bottom row).
-                    int sign = (1 - relPos.Y) / 2;
-                    corner.Y = sign * Resolution.VirtHeight;
-                    upLeftCorner.Y = corner.Y - sign * HeightItf;
-                    uvRectangle.Y = CornerItf + sign * HeightItf;
+                    int cornerRow = (1 - relPos.Y) / 2;
+                    corner.Y = cornerRow * Resolution.VirtHeight;
+                    upLeftCorner.Y = corner.Y - cornerRow * HeightItf;
+                    uvRectangle.Y = CornerItf + cornerRow * HeightItf;
                 }
                 MoveDeployRetract(dt, -1);
             }
@@ -688,13 +686,13 @@ namespace Domino
             else
             {
                 // The profile picture texture is created here because a graphics device is needed.
-                // temp is then cleared, so a failed load falls back to the default picture and is
-                // not retried.
-                if (temp != null && temp is GamerProfile)
+                // gamerOrProfile is then cleared, so a failed load falls back to the default picture
+                // and is not retried.
+                if (gamerOrProfile != null && gamerOrProfile is GamerProfile)
                 {
                     try
                     {
-                        GamerProfile gProf = temp as GamerProfile;
+                        GamerProfile gProf = gamerOrProfile as GamerProfile;
                         using (System.IO.Stream picture = gProf.GetGamerPicture())
                             gamerPictureTex = Texture2D.FromStream(ga.GraphicsDevice, picture);
                         tex = gamerPictureTex;
@@ -703,7 +701,7 @@ namespace Domino
                     {
                         tex = AssetsLibrary.GetTexture(AssetsLibrary.Textures.Cat);
                     }
-                    temp = null;
+                    gamerOrProfile = null;
                 }
                 else
                     tex = AssetsLibrary.GetTexture(AssetsLibrary.Textures.Cat);
@@ -765,7 +763,7 @@ namespace Domino
             {
                 txt = Resources.Abandoned;
                 sizeData = font.MeasureString(txt);
-                posData = GetLocalPos(SpeedDeployRetract + sizeData.X / 2 + 10, TagPos.Y);
+                posData = GetLocalPos(WidthItf + sizeData.X / 2 + 10, TagPos.Y);
                 Useful.DrawStringCentered(ga, txt, font, posData, 1f, Color.Red);
             }
             else if (isLocal)
@@ -776,7 +774,7 @@ namespace Domino
                     {
                         txt = i == 0 ? Resources.ArrangingTilesMode : Resources.ArrangingTilesPressY;
                         sizeData = font.MeasureString(txt);
-                        posData = GetLocalPos(SpeedDeployRetract + sizeData.X / 2 + 10, ScorePos.Y + 10  + (i - 0.5f) * font.LineSpacing);
+                        posData = GetLocalPos(WidthItf + sizeData.X / 2 + 10, ScorePos.Y + 10  + (i - 0.5f) * font.LineSpacing);
                         Useful.DrawStringCentered(ga, txt, font, posData, 1f, myColor);
                     }
                 }
@@ -784,25 +782,25 @@ namespace Domino
         }
 
         /// <summary>
-        /// Runs on the async callback and stores the profile in temp. DrawSprites turns it into a
-        /// texture later.
+        /// Runs on the async callback and stores the profile in gamerOrProfile. DrawSprites turns it
+        /// into a texture later.
         /// </summary>
         private void OnGamerProfile(IAsyncResult ar)
         {
             if (ar.IsCompleted)
             {
-                Gamer gamer = temp as Gamer;
+                Gamer gamer = gamerOrProfile as Gamer;
                 if (gamer != null)
                 {
                     try
                     {
                         GamerProfile gamerProfile = gamer.EndGetProfile(ar);
-                        temp = gamerProfile;
+                        gamerOrProfile = gamerProfile;
                     }
                     catch (Exception excep)
                     {
                         string excep_ = excep.Message;
-                        temp = null;
+                        gamerOrProfile = null;
                     }
                 }
             }
