@@ -77,13 +77,9 @@ namespace Domino
 
 		public void TerminateAllInstances( bool immediate )
 		{
-			int count;
-
 			if( immediate )
 			{
-				count = instDataArray.Count-1;
-
-				for( int i = count; i >= 0; i-- )
+				for( int i = instDataArray.Count - 1; i >= 0; i-- )
 				{
 					if( instDataArray[i] == null )
 						continue;
@@ -99,9 +95,7 @@ namespace Domino
 			}
 			else
 			{
-				count = instDataArray.Count-1;
-
-				for( int i = count; i >= 0; i-- )
+				for( int i = instDataArray.Count - 1; i >= 0; i-- )
 				{
 					if( instDataArray[i] == null )
 						continue;
@@ -113,8 +107,6 @@ namespace Domino
 
 		private void RemInstance( int instIdx )
 		{
-			var inst = instDataArray[instIdx];
-
 			instDataArray[instIdx] = null;
 			
 			numValidInstances--;
@@ -252,8 +244,7 @@ namespace Domino
 
 			public FxSpecie Clone()
 			{
-				var obj = (FxSpecie) MemberwiseClone();
-				return obj;
+				return (FxSpecie) MemberwiseClone();
 			}
 		}
 
@@ -377,22 +368,22 @@ namespace Domino
 					p.TangAccel = dynamicFactor *
 								  Useful.RandomFloat( fxSpecie.TangAccelMin, fxSpecie.TangAccelMax );
 
-					float aux0 = fxSpecie.RadStart*radScale;
-					float aux1 = fxSpecie.RadEnd*radScale;
+					float radStart = fxSpecie.RadStart*radScale;
+					float radEnd = fxSpecie.RadEnd*radScale;
 					// Start radius is drawn from the first RadVar fraction of the span toward the
 					// end radius.
-					p.Rad = Useful.RandomFloat( aux0, aux0 + fxSpecie.RadVar*(aux1 - aux0) );
-					p.RadDelta = (aux1 - p.Rad)*particleLifeSpan;
+					p.Rad = Useful.RandomFloat( radStart, radStart + fxSpecie.RadVar*(radEnd - radStart) );
+					p.RadDelta = (radEnd - p.Rad)*particleLifeSpan;
 
 					p.Spin = Useful.RandomFloat( fxSpecie.SpinStart, fxSpecie.SpinStart +
 												 fxSpecie.SpinVar*(fxSpecie.SpinEnd - fxSpecie.SpinStart) );
 
-					float aux2 = Useful.RandomFloat( fxSpecie.SpinEnd, fxSpecie.SpinEnd + 
+					float spinEnd = Useful.RandomFloat( fxSpecie.SpinEnd, fxSpecie.SpinEnd + 
 													fxSpecie.SpinVar*(fxSpecie.SpinStart - fxSpecie.SpinEnd) );
-					p.SpinDelta = (aux2 - p.Spin)*particleLifeSpan;
+					p.SpinDelta = (spinEnd - p.Spin)*particleLifeSpan;
 
-					float aux3 = Useful.RandomFloat( 0f, fxSpecie.ColorVar );
-					p.VColor = fxSpecie.ColorOne + aux3*(fxSpecie.ColorTwo - fxSpecie.ColorOne);
+					float colorMix = Useful.RandomFloat( 0f, fxSpecie.ColorVar );
+					p.VColor = fxSpecie.ColorOne + colorMix*(fxSpecie.ColorTwo - fxSpecie.ColorOne);
 					// Colour, alpha included, fades linearly to zero over the particle's life.
 					p.VColorDelta = -p.VColor*particleLifeSpan;
 
@@ -414,29 +405,29 @@ namespace Domino
 					{
 						// Cosine ease: animFactor goes smoothly from 0 at angle Pi to 1 at angle
 						// 0.
-						float animFactor = (float)( (1.0 + Math.Cos((double) animAng) )*0.5 );
+						float animFactor = (float)( (1.0 + Math.Cos(animAng) )*0.5 );
 						pos = start + animFactor*(dest - start);
 					}
 				}
 
-				var currAux = particles.First;
+				var node = particles.First;
 
-				while( currAux != null )
+				while( node != null )
 				{
-					var p = currAux.Value;
+					var p = node.Value;
 
 					if( p.Update( dt ) == true )
 					{
-						currAux = currAux.Next;
+						node = node.Next;
 					}
 					else
 					{
-						var fooAux = currAux;
+						var deadNode = node;
 						// Advance before Remove, because the removed node's Next is no longer
 						// usable.
-						currAux = currAux.Next;
+						node = node.Next;
 
-						particles.Remove( fooAux );
+						particles.Remove( deadNode );
 					}
 				}
 
@@ -575,50 +566,50 @@ namespace Domino
 			// Each prototype is stored at its own ID value, which FxInst uses to find it.
 			prototypes = new FxSpecie[(int) ID.Num];
 
-			var aux = new FxSpecie( ID.Stars, 0, 0, 64 );
-			aux.EjectionSpread = 90f;
-			aux.LifeSpanMin = 0.6f;
-			aux.LifeSpanMax = 0.8f;
-			aux.VelMin = 200f;
-			aux.VelMax = 400f;
-			aux.RadialAccelMin = -80f;
-			aux.RadialAccelMax = -50f;
-			aux.TangAccelMin = -30f;
-			aux.TangAccelMax = 30f;
-			aux.RadStart = 30f;
-			aux.RadEnd = 20f;
-			aux.RadVar = 0.3f;
-			aux.SpinStart = 180f;
-			aux.SpinEnd = 30f;
-			aux.SpinVar = 0.2f;
-			aux.ColorOne = new Vector4( 0.6f, 0.1f, 1f, 1f );
-			aux.ColorTwo = new Vector4( 1f, 0.5f, 0f, 1f );
-			aux.ColorVar = 1f;
+			var specie = new FxSpecie( ID.Stars, 0, 0, 64 );
+			specie.EjectionSpread = 90f;
+			specie.LifeSpanMin = 0.6f;
+			specie.LifeSpanMax = 0.8f;
+			specie.VelMin = 200f;
+			specie.VelMax = 400f;
+			specie.RadialAccelMin = -80f;
+			specie.RadialAccelMax = -50f;
+			specie.TangAccelMin = -30f;
+			specie.TangAccelMax = 30f;
+			specie.RadStart = 30f;
+			specie.RadEnd = 20f;
+			specie.RadVar = 0.3f;
+			specie.SpinStart = 180f;
+			specie.SpinEnd = 30f;
+			specie.SpinVar = 0.2f;
+			specie.ColorOne = new Vector4( 0.6f, 0.1f, 1f, 1f );
+			specie.ColorTwo = new Vector4( 1f, 0.5f, 0f, 1f );
+			specie.ColorVar = 1f;
 
-			prototypes[(int) aux.ID] = aux;
+			prototypes[(int) specie.ID] = specie;
 
 			// Same motion as Stars but plain white, taken from the next 64 px cell.
-			aux = new FxSpecie( ID.StarsCyan, 64, 0, 64 );
-			aux.EjectionSpread = 90f;
-			aux.LifeSpanMin = 0.6f;
-			aux.LifeSpanMax = 0.8f;
-			aux.VelMin = 200f;
-			aux.VelMax = 400f;
-			aux.RadialAccelMin = -80f;
-			aux.RadialAccelMax = -50f;
-			aux.TangAccelMin = -30f;
-			aux.TangAccelMax = 30f;
-			aux.RadStart = 30f;
-			aux.RadEnd = 20f;
-			aux.RadVar = 0.3f;
-			aux.SpinStart = 180f;
-			aux.SpinEnd = 30f;
-			aux.SpinVar = 0.2f;
-			aux.ColorOne = Vector4.One;
-			aux.ColorTwo = aux.ColorOne;
-			aux.ColorVar = 0f;
+			specie = new FxSpecie( ID.StarsCyan, 64, 0, 64 );
+			specie.EjectionSpread = 90f;
+			specie.LifeSpanMin = 0.6f;
+			specie.LifeSpanMax = 0.8f;
+			specie.VelMin = 200f;
+			specie.VelMax = 400f;
+			specie.RadialAccelMin = -80f;
+			specie.RadialAccelMax = -50f;
+			specie.TangAccelMin = -30f;
+			specie.TangAccelMax = 30f;
+			specie.RadStart = 30f;
+			specie.RadEnd = 20f;
+			specie.RadVar = 0.3f;
+			specie.SpinStart = 180f;
+			specie.SpinEnd = 30f;
+			specie.SpinVar = 0.2f;
+			specie.ColorOne = Vector4.One;
+			specie.ColorTwo = specie.ColorOne;
+			specie.ColorVar = 0f;
 
-			prototypes[(int) aux.ID] = aux;
+			prototypes[(int) specie.ID] = specie;
 		}
 	}
 }

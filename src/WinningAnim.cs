@@ -44,7 +44,7 @@ namespace Domino
                     this.addedScore = 0;
 
                 // A player who reaches +200 is a game winner.
-                gameWon = Winner.Score + this.addedScore >= 200;
+                gameWon = Winner.Score + this.addedScore >= PlayField.MinScoreToWinGame;
 
                 // Zero tiles mean the player is the winner by domino.
                 dominoed = Winner.NumTiles == 0;
@@ -78,7 +78,7 @@ namespace Domino
                     posAddedScore.X, posAddedScore.Y, 1000f));
                 // Slot 1 holds the running "+N" total that each counted tile adds to; it stays
                 // blank until the first tile's score arrives.
-                scoreEffects[IdxAddedScoreText] = new ScoreEffectEx("", 0f, points, PhaseSubtractScore);
+                scoreEffects[IdxAddedScoreText] = new ScoreEffectEx("", 0f, points, 1f);
 
                 #endregion
 
@@ -277,21 +277,19 @@ namespace Domino
                     // updated each frame, while it flies to the winner's score.
                     crtAddedScore = addedScore;
 
-                    int idxAddedScore = IdxAddedScoreText;
-
                     #region Create destiny effect
 
                     // Get the winner score position (to return the effect with the proper score).
                     Vector2 destiny = Winner.GetScorePosVirtScreenSpace(false);
 
-                    scoreEffects[idxAddedScore].AddNewDestination(
+                    scoreEffects[IdxAddedScoreText].AddNewDestination(
                         new ScoreEffectParams(0, destiny.X, destiny.Y, 0f), 0.5f);
 
-                    scoreEffects[idxAddedScore].GoToNextDestination();
+                    scoreEffects[IdxAddedScoreText].GoToNextDestination();
 
                     #endregion
 
-                    scoreEffects[idxAddedScore].SetText(null, 0.8f);
+                    scoreEffects[IdxAddedScoreText].SetText(null, 0.8f);
 
                     phase = PhaseStartMaintainText;
                 }
@@ -300,14 +298,12 @@ namespace Domino
             // The score effects with the added scores die when they arrive at the destiny.
             else if (localPhase == PhaseStartMaintainText)
             {
-                int idxAddedScore = IdxAddedScoreText;
-
                 // The winner's score is raised only when the "+N" text reaches it, so the
                 // displayed number changes on arrival.
-                if (scoreEffects[idxAddedScore].ReachedTheEndDest())
+                if (scoreEffects[IdxAddedScoreText].ReachedTheEndDest())
                 {
                     // Terminate the score-retrieval effects, leaving only the winning text.
-                    scoreEffects[idxAddedScore].Terminate();
+                    scoreEffects[IdxAddedScoreText].Terminate();
                     scoreEffects[IdxWinnerText].Terminate();
 
                     // Update score display.
@@ -439,8 +435,7 @@ namespace Domino
 
                 foreach (Player player in orderedPlayers)
                 {
-                    Player plyr = player;
-                    tex = plyr.GetGamerPicture();
+                    tex = player.GetGamerPicture();
                     // The origin is the picture centre and the scale maps half its size to 40, so
                     // every avatar is drawn 80 units wide whatever its source size.
                     float width = tex.Width / 2;
@@ -464,41 +459,39 @@ namespace Domino
 
                 // Player info.
 
-                float scale2 = 0.8f;
+                float textScale = 0.8f;
                 pos.X = posSummary.X;
                 pos.Y = posSummary.Y + YFirstPlayer;
                 tex = AssetsLibrary.GetTexture(AssetsLibrary.Textures.SummaryPanel);
 
                 foreach (Player player in orderedPlayers)
                 {
-                    Player plyr = player;
-
                     // BG.
                     ga.SpriteBatch.Draw(tex, pos, PlayerRct, Color.White, 0f,
                         new Vector2(0, PlayerRct.Height / 2), 1f, SpriteEffects.None, 0f);
 
                     // Player's gametag.
-                    Color color = parent.IsLocal(plyr) ? GameScreen.SelectedEntryColor : col;
-                    Useful.DrawStringCentered(ga, plyr.Gamertag, font, posSummary.X + XGamertag, pos.Y,
-                        scale2, color, true);
+                    Color color = parent.IsLocal(player) ? GameScreen.SelectedEntryColor : col;
+                    Useful.DrawStringCentered(ga, player.Gamertag, font, posSummary.X + XGamertag, pos.Y,
+                        textScale, color, true);
 
                     // Round score.
-                    Useful.DrawStringCentered(ga, plyr.RoundScore.ToString(), font,
-                        new Vector2(posSummary.X + XRoundScore, pos.Y), scale2, color);
+                    Useful.DrawStringCentered(ga, player.RoundScore.ToString(), font,
+                        new Vector2(posSummary.X + XRoundScore, pos.Y), textScale, color);
 
                     // Total score.
-                    Useful.DrawStringCentered(ga, plyr.Score.ToString(), font,
-                        new Vector2(posSummary.X + XTotalScore, pos.Y), scale2, color);
+                    Useful.DrawStringCentered(ga, player.Score.ToString(), font,
+                        new Vector2(posSummary.X + XTotalScore, pos.Y), textScale, color);
 
                     // Add winner/abandoned tag.
-                    if (plyr.Abandoned)
+                    if (player.Abandoned)
                     {
                         string message = Resources.Abandoned;
                         Vector2 size = font.MeasureString(message);
 
                         // Rotate the tag to make more sense.
                         ga.SpriteBatch.DrawString(font, message, new Vector2(posSummary.X + XWinnerTag, pos.Y),
-                            Color.Red, -0.3926991f, size * 0.5f, scale2, SpriteEffects.None, 0f);
+                            Color.Red, -0.3926991f, size * 0.5f, textScale, SpriteEffects.None, 0f);
                     }
                     else if (player == Winner)
                     {
@@ -518,7 +511,7 @@ namespace Domino
 
                             ga.SpriteBatch.DrawString(font, winnerTag,
                                 new Vector2(posSummary.X + XWinnerTag, pos.Y), WinnerTagColor,
-                                -0.3926991f, size * 0.5f, scale2, SpriteEffects.None, 0f);
+                                -0.3926991f, size * 0.5f, textScale, SpriteEffects.None, 0f);
                         }
                     }
 
@@ -680,20 +673,20 @@ namespace Domino
                 LinkedListNode<Player> node = orderedPlayers.First;
                 while (node != null)
                 {
-                    Player cond = node.Value;
+                    Player placed = node.Value;
 
                     if (!gameWon)
                     {
-                        if (player.RoundScore > cond.RoundScore)
+                        if (player.RoundScore > placed.RoundScore)
                         {
                             orderedPlayers.AddBefore(node, player);
                             break;
                         }
-                        else if (player.RoundScore == cond.RoundScore)
+                        else if (player.RoundScore == placed.RoundScore)
                         {
                             // We use others here since we want to tag the winner appropriately
                             // in case of a smooth (after -1 applied) winning.
-                            if (player.Score >= cond.Score)
+                            if (player.Score >= placed.Score)
                             {
                                 orderedPlayers.AddBefore(node, player);
                                 break;
@@ -702,15 +695,15 @@ namespace Domino
                     }
                     else
                     {
-                        if (player.Score > cond.Score)
+                        if (player.Score > placed.Score)
                         {
                             orderedPlayers.AddBefore(node, player);
                             break;
                         }
                         // In case of draw, the proper winner will be tagged.
-                        else if (player.Score == cond.Score)
+                        else if (player.Score == placed.Score)
                         {
-                            if (player.RoundScore >= cond.RoundScore)
+                            if (player.RoundScore >= placed.RoundScore)
                             {
                                 orderedPlayers.AddBefore(node, player);
                                 break;
@@ -746,10 +739,10 @@ namespace Domino
         {
             float linearFactor = GetAnimFactor(startPhase, endPhase);
             // PI to 0.
-            float half = (1 - linearFactor) * (float)Math.PI;
+            float angle = (1 - linearFactor) * (float)Math.PI;
 
             // 0 to 1.
-            float outFactor = (float)(1.0 + Math.Cos(half)) * 0.5f;
+            float outFactor = (float)(1.0 + Math.Cos(angle)) * 0.5f;
             return outFactor;
         }
 
