@@ -377,11 +377,11 @@ namespace Domino {
 
                 //Flatten the polygon definitions into a plain index array, splitting quads into two tris
                 var iArray = new ushort[numIndices];
-                int numIndicesOfMesh = indicesList.Count;
+                int numPolys = indicesList.Count;
                 // This stays 0, so the indices go in exactly as collected.
                 int offsetRAArray = 0;
                 int offsetArrayIdc = 0;
-                for (int i = 0; i < numIndicesOfMesh; i++) {
+                for (int i = 0; i < numPolys; i++) {
                     iArray[offsetArrayIdc] = (ushort)(indicesList[i].V1Idx + offsetRAArray);
                     iArray[offsetArrayIdc + 1] = (ushort)(indicesList[i].V2Idx + offsetRAArray);
                     iArray[offsetArrayIdc + 2] = (ushort)(indicesList[i].V3Idx + offsetRAArray);
@@ -450,7 +450,7 @@ namespace Domino {
 
 
         public static void LoadContent(IGraphicsAccess ga) {
-            objModels = new ObjVB[0];
+            objModels = new ObjVB[(int)ObjModels.Num];
             for (int i = objModels.Length - 1; i >= 0; i--) {
                 string path = "Content\\ObjModels\\" + (ObjModels)i + ".obj";
                 // ObjVB reads the file directly from disk, so this path is relative to the working
@@ -489,7 +489,7 @@ namespace Domino {
             vectorDirec.Normalize();
             effect.DirectionalLight0.Direction = vectorDirec;
             // The one shared effect sits in slot 0, which is Effects.Placeholder.
-            effects[0] = effect;
+            effects[PlaceHolderIndex] = effect;
 
             sfxs = new SoundEffect[(int)SFX.Num];
             for (int i = sfxs.Length - 1; i >= 0; i--) {

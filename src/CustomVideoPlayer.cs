@@ -16,8 +16,8 @@ namespace Domino
 	/// </summary>
 	sealed class CustomVideoPlayer
 	{
-		public static readonly string VideoFileName1 = "MainComp";
-		public static readonly string VideoFileName2 = "Main";
+		public static readonly string VideoFileNameIntro = "MainComp";
+		public static readonly string VideoFileNameMainBackground = "Main";
 		public static readonly string VideoFileNameGameplayBack = "MainComp1";
 		public static readonly string VideoFileNameScore = "Placeholder";
 		public static readonly string VideoFileNameScoreBig = "Placeholder";

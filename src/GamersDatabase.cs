@@ -45,8 +45,7 @@ namespace Domino
         /// </summary>
         public string GetBriefInfo(float size, SpriteFont font, bool isHost)
         {
-            string briefInfo = isHost ? Gamertag + Resources.HostSuffix : Gamertag;
-            return briefInfo;
+            return isHost ? Gamertag + Resources.HostSuffix : Gamertag;
         }
         
         /// <summary>
@@ -55,14 +54,13 @@ namespace Domino
         /// </summary>
         public string ToXML()
         {
-            string xml = "<TG>\"" + Gamertag + "\"</TG>" +
+            return "<TG>\"" + Gamertag + "\"</TG>" +
                 "<RK>" + Rank + "</RK>" +
                 "<NP>" + NumPlayed + "</NP>" +
                 "<NW>" + NumWon + "</NW>" +
                 "<NA>" + NumAbandoned + "</NA>" +
                 "<NS>" + NumSessions + "</NS>" +
                 "<NH>" + NumHostings + "</NH>";
-            return xml;
         }
     }
     

@@ -47,23 +47,23 @@ namespace Domino
             helpScreensData = new System.Collections.Generic.Dictionary<string, HelpScreenParams>();
 
             helpScreensData.Add( Resources.Help, new HelpScreenParams(
-                CustomVideoPlayer.VideoFileName1, null, Resources.HelpControls, Resources.HelpPlayRules, Resources.HelpScoringHowToPlay, Resources.HelpWinning
+                CustomVideoPlayer.VideoFileNameIntro, null, Resources.HelpControls, Resources.HelpPlayRules, Resources.HelpScoringHowToPlay, Resources.HelpWinning
                 ) );
 
             helpScreensData.Add( Resources.HelpControls, new HelpScreenParams(
-                CustomVideoPlayer.VideoFileName1, Resources.Help
+                CustomVideoPlayer.VideoFileNameIntro, Resources.Help
                 ) );
 
             helpScreensData.Add( Resources.HelpPlayRules, new HelpScreenParams(
-                CustomVideoPlayer.VideoFileName1, Resources.Help
+                CustomVideoPlayer.VideoFileNameIntro, Resources.Help
                 ) );
 
             helpScreensData.Add( Resources.HelpScoringHowToPlay, new HelpScreenParams(
-                CustomVideoPlayer.VideoFileName1, Resources.Help
+                CustomVideoPlayer.VideoFileNameIntro, Resources.Help
                 ) );
 
             helpScreensData.Add( Resources.HelpWinning, new HelpScreenParams(
-                CustomVideoPlayer.VideoFileName1, Resources.Help
+                CustomVideoPlayer.VideoFileNameIntro, Resources.Help
                 ) );
         }
 

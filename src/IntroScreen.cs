@@ -7,7 +7,7 @@ namespace Domino
     sealed class IntroScreen : VideoBackgroundScreen
     {
         public IntroScreen()
-            : base( CustomVideoPlayer.VideoFileName1 )
+            : base( CustomVideoPlayer.VideoFileNameIntro )
         {
             // Looping is turned off so Finished eventually becomes true and Update moves on.
             videoPlayer.Looped = false;
@@ -24,11 +24,11 @@ namespace Domino
         public override void HandleInput( InputState input )
         {
             PlayerIndex playerIndex;
-            bool mouseResult;
+            bool changed;
 
             // A cancel, a select from any player, or a left mouse click skips the intro.
             if ( input.IsMenuCancel( null, out playerIndex ) || input.IsMenuSelect( null, out playerIndex )
-                || input.IsLeftMouseButtonPress( out mouseResult ) )
+                || input.IsLeftMouseButtonPress( out changed ) )
             {
                 GoToNextScreen();
             }

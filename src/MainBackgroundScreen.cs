@@ -9,7 +9,7 @@ namespace Domino
     sealed class MainBackgroundScreen : VideoBackgroundScreen
     {
         public MainBackgroundScreen()
-            : base (CustomVideoPlayer.VideoFileName2)
+            : base (CustomVideoPlayer.VideoFileNameMainBackground)
         { }
     }
 }

@@ -166,10 +166,8 @@ namespace Domino
 		{
 			// Removes the letterbox offset and scales to virtual pixels, so touches in the bars
 			// map outside 0..virtual size.
-			Vector2 coord = new Vector2( (float)( (x - viewport.X)*virtualWidth )/(float)viewport.Width,
-										 (float)( (y - viewport.Y)*virtualHeight )/(float)viewport.Height );
-
-			return coord;
+			return new Vector2( (float)( (x - viewport.X)*virtualWidth )/(float)viewport.Width,
+								(float)( (y - viewport.Y)*virtualHeight )/(float)viewport.Height );
 		}
 		private static void RefreshScaleMatrix()
 		{

@@ -52,9 +52,7 @@ namespace Domino
             {
                 // 1 when crtTime = TimeOnScreen - TransitionTime; 0 when crtTime = TimeOnScreen.
                 // Values above 1 mean that the photo is fully on the screen.
-                float transp = (TimeOnScreen - crtTime) / TransitionTime;
-
-                return transp;
+                return (TimeOnScreen - crtTime) / TransitionTime;
             }
 
             public float GetTimeBeforeStartFade()
@@ -98,9 +96,7 @@ namespace Domino
 
         public void AddSlide(AssetsLibrary.Textures texLabel, float timeOnScreen)
         {
-            Slide slide = new Slide(texLabel, timeOnScreen);
-
-            slides.Add(slide);
+            slides.Add(new Slide(texLabel, timeOnScreen));
         }
 
         /// <summary>

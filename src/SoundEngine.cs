@@ -57,8 +57,7 @@ namespace Domino
             if (SoundEffect.MasterVolume == 0f)
                 return;
 
-            SoundEffect sfx = AssetsLibrary.GetSFX(sfxLabel);
-            sfx.Play();
+            AssetsLibrary.GetSFX(sfxLabel).Play();
         }
 
         public static void PlaySFX(AssetsLibrary.SFX sfxLabel, float delay)
@@ -68,8 +67,7 @@ namespace Domino
                 return;
 
             // Store the sfx to be played later.
-            SfxInst delayed = new SfxInst(sfxLabel, delay);
-            sfxInstances.Add(delayed);
+            sfxInstances.Add(new SfxInst(sfxLabel, delay));
         }
 
         public static void PlaySong(AssetsLibrary.Songs songLabel)

@@ -286,7 +286,7 @@ namespace Domino
             /// </summary>
             public float DistToEdge(float x, float y, float normX, float normY)
             {
-                float dy;
+                float hitY;
                 if (!IsPointInside(x, y))
                     return -1;
                 if (normX != 0)
@@ -296,23 +296,23 @@ namespace Domino
                         // First the ray is intersected with the vertical side it heads toward. If
                         // that hit lies beyond the top or bottom, the horizontal side is used
                         // instead.
-                        float yr = normX > 0 ? MaxX : MinX;
+                        float hitX = normX > 0 ? MaxX : MinX;
                         // For example, in a box from 0 to 10, the point (5,5) with direction (1,1)
                         // hits x=10 at y=10, giving a distance of about 7.07.
-                        dy = y + (yr - x) * normY / normX;
-                        if (dy < MinY)
+                        hitY = y + (hitX - x) * normY / normX;
+                        if (hitY < MinY)
                         {
-                            dy = MinY;
-                            yr = x + (dy - y) * normX / normY;
+                            hitY = MinY;
+                            hitX = x + (hitY - y) * normX / normY;
                         }
-                        else if (dy > MaxY)
+                        else if (hitY > MaxY)
                         {
-                            dy = MaxY;
-                            yr = x + (dy - y) * normX / normY;
+                            hitY = MaxY;
+                            hitX = x + (hitY - y) * normX / normY;
                         }
                         // The distance is measured as a length, so the direction need not be
                         // normalized.
-                        return Useful.Length2D(yr - x, dy - y);
+                        return Useful.Length2D(hitX - x, hitY - y);
                     }
                     return normX > 0 ? MaxX - x : x - MinX;
                 }
