@@ -34,8 +34,8 @@ namespace Domino
                         // given as the last param indexes past the end and throws.
                         if ( slideParams[ i ] is float )
                         {
-                            var slidingPart = ( float )slideParams[ i ];
-                            Slideshow.AddSlide( texture, slidingPart );
+                            var timeOnScreen = ( float )slideParams[ i ];
+                            Slideshow.AddSlide( texture, timeOnScreen );
                             i++;
                         }
                         else
@@ -61,11 +61,11 @@ namespace Domino
         {
             // Half of VirtWidthOver2, so the left zone is a quarter of the virtual width, with
             // entries centred in it at entriesX.
-            float zoneWidthAndHalf = Resolution.VirtWidthOver2 / 2;
-            this.entriesX = 0 + zoneWidthAndHalf / 2;
+            float leftZoneWidth = Resolution.VirtWidthOver2 / 2;
+            this.entriesX = 0 + leftZoneWidth / 2;
 
             // Centrer l'image
-            int x = ( int )( zoneWidthAndHalf + ( Resolution.VirtWidth - zoneWidthAndHalf - ImageWidth ) / ( float )2 );
+            int x = ( int )( leftZoneWidth + ( Resolution.VirtWidth - leftZoneWidth - ImageWidth ) / 2 );
             int y = 124;
 
             this.rectangle = new Rectangle( x, y, ImageWidth, ImageHeight );
@@ -111,23 +111,23 @@ namespace Domino
             // ignored.
             if ( this.selectedEntry < topics.Length )
             {
-                var slidehow = topics[ selectedEntry ].Slideshow;
+                var slideshow = topics[ selectedEntry ].Slideshow;
 
                 PlayerIndex playerIndex;
 
                 if ( input.IsNewButtonPress( Buttons.Y, ControllingPlayer, out playerIndex ) || input.IsNewKeyPress( Keys.Y, ControllingPlayer, out playerIndex ) )
                 {
-                    slidehow.SetState( Slideshow.State.Toggle );
+                    slideshow.SetState( Slideshow.State.Toggle );
                 }
 
                 if ( input.IsNewButtonPress( Buttons.LeftTrigger, ControllingPlayer, out playerIndex ) || input.IsNewKeyPress( Keys.A, ControllingPlayer, out playerIndex ) )
                 {
-                    slidehow.SetState( Slideshow.State.GoToPrev );
+                    slideshow.SetState( Slideshow.State.GoToPrev );
                 }
 
                 if ( input.IsNewButtonPress( Buttons.RightTrigger, ControllingPlayer, out playerIndex ) || input.IsNewKeyPress( Keys.D, ControllingPlayer, out playerIndex ) )
                 {
-                    slidehow.SetState( Slideshow.State.GoToNext );
+                    slideshow.SetState( Slideshow.State.GoToNext );
                 }
             }
         }
@@ -175,13 +175,13 @@ namespace Domino
 
             if ( this.selectedEntry < topics.Length )
             {
-                var slidehow = topics[ selectedEntry ].Slideshow;
+                var slideshow = topics[ selectedEntry ].Slideshow;
 
                 // A slideshow is reset only when the selection changes, so switching topics starts
                 // from the first slide. The check runs in Draw, so it waits for the next frame.
                 if ( this.prevSelectedEntry != this.selectedEntry )
                 {
-                    slidehow.Reset();
+                    slideshow.Reset();
                     this.prevSelectedEntry = this.selectedEntry;
                 }
 
@@ -198,7 +198,7 @@ namespace Domino
 
                 Useful.BeginSpriteDraw( graphics );
 
-                slidehow.Draw( graphics, gameTime, ref rect, this.TransitionAlpha );
+                slideshow.Draw( graphics, gameTime, ref rect, this.TransitionAlpha );
 
                 Useful.DrawStringCentered( graphics, "L Trigger - Previous Slide, R Trigger - Next Slide, Y - Toggle Auto",
                     graphics.MenuFont, new Vector2( rect.Center.X, rect.Bottom + 15 ), 0.8F, EntryColor );

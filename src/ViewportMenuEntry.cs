@@ -24,8 +24,7 @@ namespace Domino
             base.Update(screen, isSelected, gameTime);
             // The shown size is the complement of the interpolation factor. A factor of 0.3 shows
             // "< 70% >", and F0 hides float drift from the 0.1 steps.
-            float fVal = 1 - Resolution.InterpolationFactor;            
-            Text = string.Format("< {0:F0}% >", 100.0f * fVal);
+            Text = string.Format("< {0:F0}% >", 100.0f * (1 - Resolution.InterpolationFactor));
         }
 
         /// <summary>
@@ -36,21 +35,21 @@ namespace Domino
         public override void ReceiveInput(InputState input, PlayerIndex? controllingPlayer)
         {
             // Save local InterpolationFactor.
-            float fVal = Resolution.InterpolationFactor;
+            float interpolationFactor = Resolution.InterpolationFactor;
 
             // Adjust Interpolation Factor based on Player Input.
             if (input.IsMenuLeft(controllingPlayer))
             {
                 // Left raises the factor, which lowers the shown percentage, and right does the
                 // opposite. Both clamp the factor to 0..1.
-                fVal += .1f;
-                if (fVal > 1) fVal = 1;
-                Resolution.InterpolationFactor = fVal;
+                interpolationFactor += .1f;
+                if (interpolationFactor > 1) interpolationFactor = 1;
+                Resolution.InterpolationFactor = interpolationFactor;
             }else if (input.IsMenuRight(controllingPlayer))
             {
-                fVal -= .1f;
-                if (fVal < 0) fVal = 0;
-                Resolution.InterpolationFactor = fVal;
+                interpolationFactor -= .1f;
+                if (interpolationFactor < 0) interpolationFactor = 0;
+                Resolution.InterpolationFactor = interpolationFactor;
             }
         }
     }
