@@ -136,8 +136,7 @@ namespace Domino
             }
             catch (Exception exc)
             {
-                NetworkErrorScreen errorScreen = new NetworkErrorScreen(exc);
-                ScreenManager.AddScreen(errorScreen, ControllingPlayer);
+                ScreenManager.AddScreen(new NetworkErrorScreen(exc), ControllingPlayer);
             }
         }
 

@@ -63,10 +63,8 @@ namespace Domino
                 // then ends with a trailing space.
                 if (tournamentType != null) tournamentTypeText = ((SessionTournamentType)tournamentType).ToString();
 
-                string menuItemText = string.Format("{0} {1}/{2} {3}",
+                return string.Format("{0} {1}/{2} {3}",
                     session.HostGamertag, session.CurrentGamerCount, maxGamers, tournamentTypeText);
-
-                return menuItemText;
             }
             
             /// <summary>

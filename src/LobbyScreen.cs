@@ -32,7 +32,7 @@ namespace Domino
             // The ScoreOnBoard session property can be unset, in which case the target score falls
             // back to 10.
             int? sobHolder = networkSession.SessionProperties[(int)SessionProp.OptionScoreOnBoard];
-            scoreOnBoard = sobHolder.HasValue ? sobHolder.Value : 10;
+            scoreOnBoard = sobHolder.HasValue ? sobHolder.Value : Player.DefaultOnBoardScore10;
 
             // Wire up screen transition timings
             TransitionOnTime = TimeSpan.FromSeconds(0.5);
@@ -101,7 +101,7 @@ namespace Domino
                     if (numGamers > 1)
                     {
                         int gIdx = 0;
-                        int mIdx = -1; // remote selection index                      
+                        int selectedIndex = -1; // remote selection index                      
                         // There is one slot per non-host gamer, in AllGamers order.
                         string[] names = new string[numGamers - 1];
                         foreach (NetworkGamer gamer in networkSession.AllGamers)
@@ -109,15 +109,15 @@ namespace Domino
                             if (gamer.IsHost) continue;
                             // The selection is kept by gamertag rather than by index, so it
                             // follows the same gamer when others join or leave. If the selected
-                            // gamer has left, mIdx stays -1 and selection restarts as if nothing
+                            // gamer has left, selectedIndex stays -1 and selection restarts as if nothing
                             // were selected.
                             if (selectedGamertag == gamer.Gamertag)
-                                mIdx = gIdx;
+                                selectedIndex = gIdx;
                             names[gIdx++] = gamer.Gamertag;
                         }
 
                         // ok, change the current index
-                        if (mIdx == -1)
+                        if (selectedIndex == -1)
                         {
                             // From no selection, down picks the first remote gamer and up picks
                             // the last.
@@ -126,13 +126,13 @@ namespace Domino
                         }
                         else
                         {
-                            mIdx += changeNdx;
+                            selectedIndex += changeNdx;
                             // Stepping past either end returns focus to the host. For example,
                             // with 3 names, index 2 plus 1 gives 3, which clears the selection.
-                            if (mIdx == -1 || mIdx >= names.Length)
+                            if (selectedIndex == -1 || selectedIndex >= names.Length)
                                 selectedGamertag = null;
                             else
-                                selectedGamertag = names[mIdx];
+                                selectedGamertag = names[selectedIndex];
                         }
                     }
                 }
@@ -254,7 +254,7 @@ namespace Domino
 
             SpriteFont font = ga.MenuFont;
 
-            int halfScreenWidth = Resolution.VirtWidth / 2;
+            int halfScreenWidth = Resolution.VirtWidthOver2;
 
             // this is the line height
             int lineSpacing = ga.MenuFont.LineSpacing;
@@ -306,8 +306,8 @@ namespace Domino
                                       TitleScale, TitleColor);
 
             // display the score to reach
-            string poss = string.Format(Resources.ScoreOnBoard, scoreOnBoard);
-            Useful.DrawStringCentered(ga, poss, font, Resolution.VirtWidthOver2,
+            string scoreText = string.Format(Resources.ScoreOnBoard, scoreOnBoard);
+            Useful.DrawStringCentered(ga, scoreText, font, Resolution.VirtWidthOver2,
                                       titleLocationY + 25 - 100 * transition, 0.5f, EntryColor);
 
             Useful.EndSpriteDraw(ga);
@@ -345,12 +345,10 @@ namespace Domino
             entryColor *= TransitionAlpha;   // fade when transitioning
 
             Texture2D t = AssetsLibrary.GetTexture(AssetsLibrary.Textures.MenuButtons);
-            Vector2 v10 = new Vector2(0, 15);
-            Vector2 v11 = new Vector2(1, 1.4f);
-            sb.Draw(t, position, GamerEntryRct, entryColor, 0, v10, v11, SpriteEffects.None, 0);
+            sb.Draw(t, position, GamerEntryRct, entryColor, 0, new Vector2(0, 15), new Vector2(1, 1.4f), SpriteEffects.None, 0);
 
             // Draw the remote gamer's ready status
-            Vector2 v2 = new Vector2(0, iconsWidth / 2);
+            Vector2 iconOrigin = new Vector2(0, iconsWidth / 2);
             // The row has a ready icon column, then a voice icon column, then the text, each
             // iconsWidth apart. A missing icon still keeps its column.
             position.X += 8;  // move it a little into the position
@@ -358,7 +356,7 @@ namespace Domino
             if (gamer.IsReady)
             {
                 Texture2D t1 = AssetsLibrary.GetTexture(AssetsLibrary.Textures.Chat_Ready);
-                sb.Draw(t1, position, null, Color.Lime * TransitionAlpha, 0, v2, 1, SpriteEffects.None, 0);
+                sb.Draw(t1, position, null, Color.Lime * TransitionAlpha, 0, iconOrigin, 1, SpriteEffects.None, 0);
             }
                 
             position.X += iconsWidth;
@@ -367,19 +365,19 @@ namespace Domino
             if (gamer.IsMutedByLocalUser)
             {
                 Texture2D t1 = AssetsLibrary.GetTexture(AssetsLibrary.Textures.Chat_Mute);
-                sb.Draw(t1, position, null, Color.Red * TransitionAlpha, 0, v2, 1, SpriteEffects.None, 0);
+                sb.Draw(t1, position, null, Color.Red * TransitionAlpha, 0, iconOrigin, 1, SpriteEffects.None, 0);
             }
             else if (gamer.IsTalking)
             {
                 Texture2D t1 = AssetsLibrary.GetTexture(AssetsLibrary.Textures.Chat_Talking);
-                sb.Draw(t1, position, null, Color.Yellow * TransitionAlpha, 0, v2, 1, SpriteEffects.None, 0);
+                sb.Draw(t1, position, null, Color.Yellow * TransitionAlpha, 0, iconOrigin, 1, SpriteEffects.None, 0);
             }
             else
             {
                 if (gamer.HasVoice)
                 {
                     Texture2D t1 = AssetsLibrary.GetTexture(AssetsLibrary.Textures.Chat_Able);
-                    sb.Draw(t1, position, null, Color.White * TransitionAlpha, 0, v2, 1, SpriteEffects.None, 0);
+                    sb.Draw(t1, position, null, Color.White * TransitionAlpha, 0, iconOrigin, 1, SpriteEffects.None, 0);
                 }
             }
 
@@ -387,8 +385,8 @@ namespace Domino
             position.X += iconsWidth;
             // Using half the text height as the origin centres the text vertically on the row,
             // matching the icons' iconsWidth / 2 origin.
-            float v1y = font.MeasureString(briefInfo).Y * 0.5f;                 
-            sb.DrawString(font,briefInfo, position, entryColor, 0f, new Vector2(0, v1y), 1f, SpriteEffects.None, 0f);
+            float textOriginY = font.MeasureString(briefInfo).Y * 0.5f;                 
+            sb.DrawString(font,briefInfo, position, entryColor, 0f, new Vector2(0, textOriginY), 1f, SpriteEffects.None, 0f);
         }
         #endregion
     }

@@ -90,7 +90,7 @@ namespace Domino
             Draw(MenuScreen screen, bool isSelected, GameTime gameTime)
             {
                 Color color = isSelected? GameScreen.SelectedEntryColor : GameScreen.EntryColor;
-                Rectangle scr = isSelected? MenuEntry.SelBttnRct : MenuEntry.BttnRct;
+                Rectangle source = isSelected? MenuEntry.SelBttnRct : MenuEntry.BttnRct;
                 color *= screen.TransitionAlpha;
 
                 double time = gameTime.TotalGameTime.TotalSeconds;
@@ -105,26 +105,26 @@ namespace Domino
                 SpriteFont font = screenManager.MenuFont;
 
                 spriteBatch.Draw(AssetsLibrary.GetTexture(AssetsLibrary.Textures.MenuButtons),
-                                 position, scr, Color.White * screen.TransitionAlpha,
+                                 position, source, Color.White * screen.TransitionAlpha,
                                  0, new Vector2(123f, 28f), new Vector2(scale, scale * VerticalScaleFactor),
                                  SpriteEffects.None, 0);
 
                 Vector2 origin = font.MeasureString(gamertag);
                 // Text wider than 220 pixels is scaled down to fit; a width of 440 gives 0.5.
-                float lgt = origin.X <= 220 ? 1 : 220 / origin.X;
+                float fitScale = origin.X <= 220 ? 1 : 220 / origin.X;
                 // An origin at 5/6 of the height puts the gamertag mostly above position, while
                 // the 1/6 origin below puts the status text underneath it.
                 origin = new Vector2(origin.X / 2, 5 * origin.Y / 6);
 
                 spriteBatch.DrawString(font, gamertag, position, color,
-                                       0, origin, scale * lgt,
+                                       0, origin, scale * fitScale,
                                        SpriteEffects.None, 0);
                 origin = font.MeasureString(text);
-                lgt = origin.X <= 220 ? 1 : 220 / origin.X;
+                fitScale = origin.X <= 220 ? 1 : 220 / origin.X;
                 origin = new Vector2(origin.X / 2, origin.Y / 6);
 
                 spriteBatch.DrawString(font, text, position, color,
-                                       0, origin, scale * lgt,
+                                       0, origin, scale * fitScale,
                                        SpriteEffects.None, 0);
             }
 
