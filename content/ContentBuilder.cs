@@ -2,7 +2,6 @@
 // (format version 5, DesktopGL platform 'd') that MonoGame's own content readers load.
 // Usage: ContentBuilder <output folder>   (the folder becomes the game's Content/ folder)
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Text;
 

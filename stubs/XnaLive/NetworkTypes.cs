@@ -153,9 +153,9 @@ namespace Microsoft.Xna.Framework.Net
         {
         }
 
-        public bool IsDisposed { get; private set; }
-
-        public void Dispose() => IsDisposed = true;
+        public void Dispose()
+        {
+        }
     }
 
     /// <summary>
@@ -165,14 +165,6 @@ namespace Microsoft.Xna.Framework.Net
     {
         public PacketWriter() : base(new MemoryStream())
         {
-        }
-
-        public int Length => (int)BaseStream.Length;
-
-        public int Position
-        {
-            get { return (int)BaseStream.Position; }
-            set { BaseStream.Position = value; }
         }
 
         /// <summary>
@@ -193,14 +185,6 @@ namespace Microsoft.Xna.Framework.Net
     {
         public PacketReader() : base(new MemoryStream())
         {
-        }
-
-        public int Length => (int)BaseStream.Length;
-
-        public int Position
-        {
-            get { return (int)BaseStream.Position; }
-            set { BaseStream.Position = value; }
         }
 
         /// <summary>

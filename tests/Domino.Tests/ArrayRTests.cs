@@ -1,4 +1,3 @@
-using Domino;
 using Xunit;
 
 namespace Domino.Tests

@@ -1,5 +1,4 @@
 using System;
-using Domino;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Content;
@@ -39,7 +38,7 @@ namespace Domino.Tests
     }
 
     /// <summary>
-    /// The placeholder content the build puts in Content/, and the video stand-in that plays it.
+    /// The placeholder content the build puts in Content/.
     /// The video stand-in's types share their full names with MonoGame's, so they are reached
     /// through the game assembly and dynamic.
     /// </summary>

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Input;
@@ -42,7 +41,7 @@ namespace Domino.Tests
 				Assert.True(session.IsHost);
 				Assert.Equal(NetworkSessionType.SystemLink, session.SessionType);
 				Assert.Equal((int)SessionGameMode.Regular, session.SessionProperties[(int)SessionProp.GameMode]);
-				Assert.Equal(15, session.SessionProperties[(int)SessionProp.OptionScoreOnBoard]);
+				Assert.Equal(Player.DefaultOnBoardScore15, session.SessionProperties[(int)SessionProp.OptionScoreOnBoard]);
 
 				OtherMachine bob = OtherMachine.Join(harness, "Bob");
 				LobbyScreen bobLobby = bob.ShowLobby();
@@ -50,7 +49,7 @@ namespace Domino.Tests
 				string[] gamertags = { LocalGamertag, "Bob" };
 				Assert.Equal(gamertags, session.AllGamers.Select(gamer => gamer.Gamertag));
 				Assert.Equal(gamertags, bob.Session.AllGamers.Select(gamer => gamer.Gamertag));
-				Assert.Equal(15, Get(bobLobby, "scoreOnBoard"));
+				Assert.Equal(Player.DefaultOnBoardScore15, Get(bobLobby, "scoreOnBoard"));
 
 				// The host's ready mark reaches the other lobby; one gamer ready starts nothing.
 				harness.Press(Keys.Enter);
@@ -62,7 +61,7 @@ namespace Domino.Tests
 				bob.WaitFor<GameplayScreen>();
 				Assert.Equal(NetworkSessionState.Playing, bob.Session.SessionState);
 				// The PlayFields play to the score on board chosen at the creation.
-				Assert.Equal(15, Player.MinOnBoardScore);
+				Assert.Equal(Player.DefaultOnBoardScore15, Player.MinOnBoardScore);
 			}
 		}
 

@@ -184,7 +184,7 @@ namespace Domino.Tests
 	}
 
 	/// <summary>
-	/// The single-player jobs, from the main menu, through GameplayScreen and its PlayField. Game
+	/// Single-player play, from the main menu, through GameplayScreen and its PlayField. Game
 	/// time is run by calling GameplayScreen.Update with a chosen frame time (MonoGame's own clock
 	/// runs in real time); real frames are stepped for input and drawing.
 	/// </summary>

@@ -69,8 +69,6 @@ namespace Domino.Tests
             }
         }
 
-        // ---- The jobs ----
-
         [Fact]
         public void FirstStartAdjustsTheViewportAndDoneSavesSoTheNextStartSkipsIt()
         {
@@ -260,8 +258,6 @@ namespace Domino.Tests
                 Assert.Equal(1, completed);
             }
         }
-
-        // ---- The rules the jobs rest on ----
 
         [Fact]
         public void SettingsFileRoundTripAndTheFirstRunFlag()

@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -24,7 +23,7 @@ namespace Domino.Tests
 		public TournamentTests()
 		{
 			// Ports of their own, clear of a game running on this machine (31400 on) and of
-			// NetworkSessionTests (31720 on).
+			// NetworkSessionTests (31800 on).
 			Environment.SetEnvironmentVariable("DOMINO_NET_PORT", "31760");
 		}
 
@@ -451,12 +450,10 @@ namespace Domino.Tests
 		sealed class OtherMachine : GameComponent
 		{
 			public readonly NetworkSession Session;
-			readonly GameHarness harness;
 			readonly PacketWriter packetWriter = new PacketWriter();
 
 			OtherMachine(GameHarness harness, NetworkSession session) : base(harness.Game)
 			{
-				this.harness = harness;
 				Session = session;
 				harness.Game.Components.Add(this);
 			}
