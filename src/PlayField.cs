@@ -1357,12 +1357,12 @@ namespace Domino
                 float xPos = XMinBoneyard + nLeft * DistBetweenBoneyardTiles;
                 float yPos = YMinBoneyard - add * DistBetweenBoneyardTiles;
 
-                float duration = NumBoneyardTilesX * (DealNextTileTime + (float)random.NextDouble() * 0.3f);
+                float zLift = NumBoneyardTilesX * (DealNextTileTime + (float)random.NextDouble() * 0.3f);
                 float speed = 300f;
-                float stretchMax = 0.4f;
+                float liftAnimTime = 0.4f;
                 float tileTime;
 
-                tile.TranslateShuffle(xPos, yPos, offset, speed, duration, stretchMax, out tileTime);
+                tile.TranslateShuffle(xPos, yPos, offset, speed, zLift, liftAnimTime, out tileTime);
                 if (maxTime < tileTime)
                     maxTime = tileTime;
 
