@@ -109,8 +109,8 @@ namespace Domino
                             if (gamer.IsHost) continue;
                             // The selection is kept by gamertag rather than by index, so it
                             // follows the same gamer when others join or leave. If the selected
-                            // gamer has left, selectedIndex stays -1 and selection restarts as if nothing
-                            // were selected.
+                            // gamer has left, selectedIndex stays -1 and selection restarts as if
+                            // nothing were selected.
                             if (selectedGamertag == gamer.Gamertag)
                                 selectedIndex = gIdx;
                             names[gIdx++] = gamer.Gamertag;
